@@ -1,0 +1,132 @@
+using System;
+using System.IO;
+using Android.Graphics;
+using Android.OS;
+using Android.Views;
+using Java.IO;
+using File = System.IO.File;
+
+namespace FendaZa.Droid
+{
+
+    /// <summary>
+    /// Android implementation of IPlatformDependentService: screenshots, web cookie clearing and
+    /// per-pixel recolouring of images.
+    /// </summary>
+    public class AndroidPlatformDependentService : IPlatformDependentService
+    {
+        public void Capture()
+        {
+            // Ticks in the name give each capture its own file in the public Pictures folder, so
+            // earlier shots are kept.
+            string filnaam = Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryPictures).AbsolutePath + Java.IO.File.Separator + "inline_balance_" + DateTime.Now.Ticks + ".png";
+            // take screenshot
+            global::Android.Views.View _view = ((global::Android.App.Activity)MainActivity.Context).Window.DecorView.RootView;
+            using (var bmp = Bitmap.CreateBitmap(_view.Width, _view.Height, Bitmap.Config.Argb8888))
+            {
+                var canvas = new Canvas(bmp);
+                // Drawing the root view onto a bitmap of its own size captures the whole window as
+                // currently laid out.
+                _view.Draw(canvas);
+                //save bitmap
+                using (var stream = new FileStream(filnaam, FileMode.Create))
+                {
+                    bmp.Compress(Bitmap.CompressFormat.Png, 90, stream);
+                    stream.Flush();
+                    stream.Close();
+                }
+            }
+        }
+        public void ClearCookies()
+        {
+            Android.Webkit.CookieManager.Instance.RemoveAllCookie();
+        }
+        public byte[] ReadAndDeleteFile( string filename )
+        {
+            return null;
+        }
+        public byte[] ImageColorProfiler(byte[] imageData, int profile)
+        {
+
+            // Decoded bitmaps may be immutable, so a mutable ARGB_8888 copy is taken before
+            // SetPixel is used.
+            Bitmap b2 = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length).Copy(Bitmap.Config.Argb8888, true);
+
+            for (int row = 0; row < b2.Height; row++)
+            {
+                for (int col = 0; col < b2.Width; col++)
+                {
+                    int pixel = b2.GetPixel(col, row);
+                    // A, B and C are the red, green and blue bytes; alpha is dropped and written
+                    // back as 0xff.
+                    int A = (pixel >> 16) & 0xff;
+                    int B = (pixel >> 8) & 0xff;
+                    int C = (pixel >> 0) & 0xff;
+
+                    // Profile 1 swaps red and green, 2 swaps red and blue, 3 swaps green and blue;
+                    // any other value leaves colours as they were.
+                    switch (profile)
+                    {
+                        case 1:
+                            int tmp = A;
+                            A = B;
+                            B = tmp;
+                            break;
+
+                        case 2:
+                            tmp = A;
+                            A = C;
+                            C = tmp;
+                            break;
+                        case 3:
+                            tmp = B;
+                            B=C;
+                            C = tmp;
+                            break;
+                        default:
+                            break;
+                    }
+                    // Rebuilds an opaque pixel; unchecked is needed because 0xff000000 does not
+                    // fit in a positive int.
+                    pixel = unchecked((int)0xff000000) + ((A & 0xff) << 16) + ((B & 0xff) << 8) + (C & 0xff);
+                    b2.SetPixel(col, row, new Android.Graphics.Color(pixel));
+                }
+            }
+            var res = new MemoryStream();
+            b2.Compress(Bitmap.CompressFormat.Png, 100, res);
+            // GetBuffer returns the whole internal buffer, which can be longer than the PNG data
+            // written.
+            return res.GetBuffer();
+            
+        }
+
+        public byte[] ImageColorizer(byte[] imageData, byte red, byte green, byte blue )
+        {
+
+            Bitmap b2 = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length).Copy(Bitmap.Config.Argb8888, true);
+
+            for (int row = 0; row < b2.Height; row++)
+            {
+                for (int col = 0; col < b2.Width; col++)
+                {
+                    int pixel = b2.GetPixel(col, row);
+                    int A = (pixel >> 16) & 0xff;
+                    int B = (pixel >> 8) & 0xff;
+                    int C = (pixel >> 0) & 0xff;
+                    // Scales each channel by factor/256, so 255 keeps about 99.6 percent: 200 *
+                    // 255 >> 8 = 199, and 0 gives black.
+                    A = A * red >> 8;
+                    B = B * green >> 8;
+                    C = C * blue >> 8;
+                    pixel = unchecked((int)0xff000000) + ((A & 0xff) << 16) + ((B & 0xff) << 8) + (C & 0xff);
+                    b2.SetPixel(col, row, new Android.Graphics.Color(pixel));
+                }
+
+            }
+            var res = new MemoryStream();
+            b2.Compress(Bitmap.CompressFormat.Png, 100, res);
+            return res.GetBuffer();
+
+        }
+    }
+}
