@@ -15,7 +15,6 @@ using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.Exceptions;
 
 using static FendaZa.BLEDevice;
-using static FendaZa.MediaMetaData;
 using Telerik.XamarinForms.DataControls.ListView;
 using Acr.UserDialogs;
 using System.Diagnostics;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Amazon.SimpleDB.Model;
+using Plugin.BLE.Abstractions;
 using SQLite;
 using Xamarin.Forms;
 

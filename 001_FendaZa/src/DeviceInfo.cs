@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Amazon.SimpleDB.Model;
+using Plugin.BLE.Abstractions;
 using Xamarin.Forms;
 
 namespace FendaZa

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Amazon.SimpleDB.Model;
+using Plugin.BLE.Abstractions;
 
 namespace FendaZa
 {

@@ -6,6 +6,8 @@ using Android.Views;
 using Java.IO;
 using File = System.IO.File;
 
+[assembly: Xamarin.Forms.Dependency(typeof(FendaZa.Droid.AndroidPlatformDependentService))]
+
 namespace FendaZa.Droid
 {
 
