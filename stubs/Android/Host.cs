@@ -83,6 +83,8 @@ namespace Android.App
         public static void Start(Assembly appAssembly, TextWriter output)
         {
             _output = output;
+            // The app's Personal folder, as Android gives every app its own files folder.
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal, System.Environment.SpecialFolderOption.Create);
             var launcher = appAssembly.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             _appLabel = launcher.GetCustomAttribute<ActivityAttribute>().Label;
             _mainThread = new Thread(MainLoop) { Name = "main", IsBackground = true };

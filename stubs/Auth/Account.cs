@@ -28,7 +28,10 @@ namespace Xamarin.Auth
     {
         static readonly object FileLock = new object();
 
-        readonly string _path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "auth-accounts.json");
+        static string FilePath
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "auth-accounts.json"); }
+        }
 
         AccountStore()
         {
@@ -72,14 +75,14 @@ namespace Xamarin.Auth
                 if (!all.TryGetValue(serviceId, out list))
                     all[serviceId] = list = new List<Account>();
                 change(list);
-                File.WriteAllText(_path, JsonConvert.SerializeObject(all, Formatting.Indented));
+                File.WriteAllText(FilePath, JsonConvert.SerializeObject(all, Formatting.Indented));
             }
         }
 
-        Dictionary<string, List<Account>> Load()
+        static Dictionary<string, List<Account>> Load()
         {
-            return File.Exists(_path)
-                ? JsonConvert.DeserializeObject<Dictionary<string, List<Account>>>(File.ReadAllText(_path))
+            return File.Exists(FilePath)
+                ? JsonConvert.DeserializeObject<Dictionary<string, List<Account>>>(File.ReadAllText(FilePath))
                 : new Dictionary<string, List<Account>>();
         }
     }

@@ -1,9 +1,7 @@
 // Stand-in for Xamarin.Auth's OAuth requests, answered by the sign-in service stand-in: user info and token refreshes.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
 
 namespace Xamarin.Auth
 {
@@ -81,102 +79,6 @@ namespace Xamarin.Auth
         internal override string Token
         {
             get { return Account?.Properties.GetValueOrDefault("access_token"); }
-        }
-    }
-
-    /// <summary>
-    /// The providers' side. Each provider signs in one user, and every token it issues is "user:nonce", so the user
-    /// is read back from any token and stays the same from one sign-in to the next.
-    /// </summary>
-    static class SignInService
-    {
-        internal static string ProviderName(Uri authorizeUrl)
-        {
-            var labels = authorizeUrl.Host.Split('.');
-            var name = labels.Length > 1 ? labels[labels.Length - 2] : labels[0];
-            return char.ToUpperInvariant(name[0]) + name.Substring(1);
-        }
-
-        internal static string UserFor(Uri authorizeUrl)
-        {
-            switch (ProviderName(authorizeUrl))
-            {
-                case "Twitter": return "ada-lovelace";
-                case "Facebook": return "grace-hopper";
-                default: return "alan-turing";
-            }
-        }
-
-        internal static string Issue(string user)
-        {
-            return user + ":" + Guid.NewGuid().ToString("N");
-        }
-
-        /// <summary>The user a token was issued to, or null when this service did not issue it.</summary>
-        internal static string UserOf(string token)
-        {
-            var parts = (token ?? "").Split(':');
-            return parts.Length == 2 && parts[0].Length > 0 && parts[1].Length == 32 ? parts[0] : null;
-        }
-
-        internal static string[] Names(string user)
-        {
-            return user.Split('-').Select(n => char.ToUpperInvariant(n[0]) + n.Substring(1)).ToArray();
-        }
-
-        const string TokenEndpoint = "POST https://www.googleapis.com/oauth2/v4/token";
-        const string FacebookMe = "GET https://graph.facebook.com/me";
-        const string TwitterCredentials = "GET https://api.twitter.com/1.1/account/verify_credentials.json";
-        const string GoogleUserInfo = "GET https://www.googleapis.com/oauth2/v2/userinfo";
-
-        internal static string Answer(Request request)
-        {
-            var endpoint = request.Method + " " + request.Url.GetLeftPart(UriPartial.Path);
-            string user;
-            if (endpoint == TokenEndpoint)
-            {
-                user = request.Parameter("grant_type") == "refresh_token" ? UserOf(request.Parameter("refresh_token")) : null;
-                if (user == null)
-                    throw new Exception("400 Bad Request: invalid_grant");
-                return JsonConvert.SerializeObject(new Dictionary<string, object>
-                {
-                    { "access_token", Issue(user) }, { "id_token", Issue(user) }, { "expires_in", 3600 }, { "token_type", "Bearer" },
-                });
-            }
-            if (endpoint != FacebookMe && endpoint != TwitterCredentials && endpoint != GoogleUserInfo)
-                throw new Exception("404 Not Found: " + endpoint);
-            user = UserOf(request.Token);
-            if (user == null)
-                throw new Exception("401 Unauthorized: " + endpoint);
-
-            var names = Names(user);
-            var name = string.Join(" ", names);
-            var email = user.Replace('-', '.') + "@example.com";
-            Dictionary<string, object> info;
-            if (endpoint == FacebookMe)
-            {
-                info = new Dictionary<string, object>
-                {
-                    { "id", user }, { "name", name }, { "first_name", names[0] }, { "last_name", names.Last() }, { "email", email }, { "verified", true },
-                };
-                var fields = request.Parameter("fields");
-                if (fields != null)
-                    info = info.Where(f => fields.Split(',').Contains(f.Key)).ToDictionary(f => f.Key, f => f.Value);
-            }
-            else if (endpoint == TwitterCredentials)
-            {
-                info = new Dictionary<string, object> { { "id_str", user }, { "name", name }, { "screen_name", user } };
-                if (request.Parameter("include_email") == "true")
-                    info["email"] = email;
-            }
-            else
-            {
-                info = new Dictionary<string, object>
-                {
-                    { "id", user }, { "email", email }, { "verified_email", true }, { "name", name }, { "given_name", names[0] }, { "family_name", names.Last() },
-                };
-            }
-            return JsonConvert.SerializeObject(info);
         }
     }
 }

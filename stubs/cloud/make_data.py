@@ -68,8 +68,8 @@ def fw(key, major, minor, beta, date):
 
 
 designs = [
-    design(1, "Aurora", "True", 0, (200, 60, 120)),
-    design(2, "Aurora", "False", 1, (70, 40, 210)),
+    design(1, "Sunrise", "True", 0, (200, 60, 120)),
+    design(2, "Sunrise", "False", 1, (70, 40, 210)),
     design(3, "Ember", "True", 0, (230, 120, 20)),
     design(4, "Tide", "True", 0, (20, 130, 200), deleted="1", date="4529800"),
 ]
