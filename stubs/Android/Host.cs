@@ -253,6 +253,7 @@ namespace Android.App
                 return;
             var previous = _shownPage;
             _shownPage = page;
+            Screen.ForgetCells();
             previous?.SendDisappearing();
             if (previous == null)
                 _application.MainPage.SendAppearing();

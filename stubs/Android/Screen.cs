@@ -33,6 +33,12 @@ namespace Android.App
 
         public string Text { get { return _text.ToString(); } }
 
+        /// <summary>A list shown again binds its rows afresh, as a native list does when it is attached again.</summary>
+        public static void ForgetCells()
+        {
+            Cells.Clear();
+        }
+
         public Screen(Page page)
         {
             var navigation = Host.Application.MainPage as NavigationPage;
@@ -251,7 +257,22 @@ namespace Android.App
             }
         }
 
-        Item Find(string name, out string rest)
+        /// <summary>Whether the verb can act on the item, so that a piece of text names the element meant.</summary>
+        static bool Fits(string verb, Item item)
+        {
+            switch (verb)
+            {
+                case "type": return item.Target is Entry;
+                case "pick": return item.Target is Picker;
+                case "slide": return item.Target is Slider;
+                case "swipe":
+                case "move": return item.Owner is RadListView;
+                case "pull": return item.Owner is ListView;
+                default: return true;
+            }
+        }
+
+        Item Find(string verb, string name, out string rest)
         {
             rest = "";
             var words = name.Split(' ');
@@ -261,7 +282,7 @@ namespace Android.App
                 return number >= 1 && number <= _items.Count ? _items[number - 1] : null;
             }
             // The longest leading run of words that names an element; dialog buttons come first.
-            var ordered = _items.Where(i => i.Target is Host.Dialog).Concat(_items.Where(i => !(i.Target is Host.Dialog))).ToList();
+            var ordered = _items.Where(i => i.Target is Host.Dialog).Concat(_items.Where(i => !(i.Target is Host.Dialog))).Where(i => Fits(verb, i)).ToList();
             for (int n = words.Length; n > 0; n--)
             {
                 var piece = string.Join(" ", words.Take(n));
@@ -283,7 +304,7 @@ namespace Android.App
 
         public void Execute(string verb, string arguments)
         {
-            var item = Find(arguments, out var rest);
+            var item = Find(verb, arguments, out var rest);
             if (item == null)
             {
                 Host.WriteLine("no element '" + arguments + "'");
