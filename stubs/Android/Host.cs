@@ -286,7 +286,7 @@ namespace Android.App
             switch (verb)
             {
                 case "garment":
-                    WriteLine((string)typeof(Host).Assembly.GetType("Plugin.BLE.GarmentSimulator").GetMethod("Command").Invoke(null, new object[] { rest })); // TODO direct call
+                    WriteLine(Plugin.BLE.GarmentSimulator.Command(rest));
                     return;
                 case "sleep":
                     _application.SendSleepAsync();
