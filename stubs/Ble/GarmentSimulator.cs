@@ -27,12 +27,6 @@ namespace Plugin.BLE
             }
         }
 
-        /// <summary>Forgets the garments; the next use reads them from their file again, as new.</summary>
-        public static void Reset()
-        {
-            _garments = null;
-        }
-
         /// <summary>
         /// The garment's physical side; args is the typed line after "garment". A garment is named by a piece of
         /// its personal name or a prefix of its id. Returns one line to print.

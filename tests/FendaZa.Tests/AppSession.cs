@@ -144,6 +144,15 @@ namespace FendaZa.Tests
             return this;
         }
 
+        /// <summary>Signs in, allows the scan and connects to the garment: its Playlist page is shown.</summary>
+        public AppSession Connect(string garment = "Aurora")
+        {
+            SignIn();
+            Do("tap Allow", "button: Allow").Expect("| " + garment);
+            Type("tap " + garment).ExpectWithin(60, "==== < Playlist");
+            return this;
+        }
+
         public void Quit()
         {
             Type("quit");
