@@ -149,6 +149,9 @@ namespace FendaZa.Tests
         {
             SignIn();
             Do("tap Allow", "button: Allow").Expect("| " + garment);
+            // Tapped after the app's own 2-second auto-connect wait (a loading line), so it does not connect twice.
+            for (int i = 0; i < 200 && Screen.Contains("(loading"); i++)
+                Thread.Sleep(50);
             Type("tap " + garment).ExpectWithin(60, "==== < Playlist");
             return this;
         }

@@ -39,11 +39,20 @@ namespace FendaZa.Tests
             Assert.True(test(app.Screen), "Not seen on the screen:\n" + app.Output);
         }
 
-        /// <summary>Waits for the progress dialog with the title to show and then to close.</summary>
-        static void Finish(AppSession app, string title)
+        /// <summary>Waits for a screen with no dialog and no progress: what the last command started has finished.</summary>
+        static void Settled(AppSession app)
         {
-            app.Expect("(progress: " + title);
-            Until(app, s => !s.Contains("(progress"));
+            Until(app, s => !s.Contains("---- dialog") && !s.Contains("(progress"));
+        }
+
+        /// <summary>
+        /// After the options page closes, the Playlist page stops, saves and restarts playing with nothing changing on the
+        /// screen. The host prints a screen once the app's main thread has nothing queued: a swipe shows when that work
+        /// is done (a tap on a row closes the swipe again).
+        /// </summary>
+        static void Idle(AppSession app, string row)
+        {
+            app.Type("swipe " + row).Expect("button: Remove");
         }
 
         /// <summary>From the Playlist page: opens the Design Shop, expands the group if needed and taps the row.</summary>
@@ -104,6 +113,9 @@ namespace FendaZa.Tests
                 Reconnect(app);
                 Assert.Equal(new[] { "Ember", "Sunrise" }, Rows(app.Screen).Select(r => Regex.Match(r, @"\| (\w+) \(bg").Groups[1].Value));
                 Assert.StartsWith("[2] row: " + profile2, Rows(app.Screen)[0]);
+                app.Type("tap Design Shop").Expect("| Sunrise |");
+                app.Type("tap Ember").Expect("| image: none | Device");
+                app.Type("tap Sunrise").Expect("color_wheel.png | Device");
             }
         }
 
@@ -119,13 +131,125 @@ namespace FendaZa.Tests
                 app.Type("swipe color_wheel").Expect("button: Remove");
                 app.Type("tap Remove").Expect("---- dialog: Remove from Playlist?", "button: Cancel");
                 app.Type("tap Remove");
-                Finish(app, "Removing File");
+                Settled(app);
 
                 app.Type("back").Expect("==== < Playlist");
                 Assert.Empty(Rows(app.Screen));
                 app.Type("tap Design Shop").Expect("color_wheel.png | Cloud");
                 Assert.DoesNotContain("| Device", app.Screen);
                 app.Type("swipe color_wheel").Expect("cannot swipe");
+            }
+        }
+
+        [Fact]
+        public void PlaylistOptionsShowTheEntrySaveWritesThemAndCancelLeavesThem()
+        {
+            using (var app = new AppSession())
+            {
+                app.Connect();
+                Add(app, "Ember", "row");
+                app.Type("tap Ember").Expect("==== Playlist Options", "picker Hours: 00", "picker Minutes: 00", "picker Seconds: 15", "slider: 15.97 of 15.97",
+                                             "100%", "picker Play Speed: Normal", "picker Fade Speed: Fast", "picker Color Profile: Profile 1", "Typical Play Time");
+                var typical = After(app.Screen, "Typical Play Time");
+                app.Type("pick Minutes 02").Expect("picker Minutes: 02");
+                app.Type("slide slider 8").Expect("slider: 8.00", "50%");
+                app.Type("pick Play Speed 200%").Expect("picker Play Speed: 200%");
+                app.Type("pick Fade Slow").Expect("picker Fade Speed: Slow");
+                app.Type("pick Color Profile 3").Expect("picker Color Profile: Profile 3");
+                Until(app, s => After(s, "Typical Play Time") != typical);
+                app.Type("tap Save").Expect("==== < Playlist");
+                Idle(app, "Ember");
+
+                Reconnect(app);
+                app.Type("tap Ember").Expect("==== Playlist Options", "picker Minutes: 02", "slider: 8.00", "picker Play Speed: 200%", "picker Fade Speed: Slow",
+                                             "picker Color Profile: Profile 3");
+                app.Type("pick Minutes 05").Expect("picker Minutes: 05");
+                app.Type("tap Cancel").Expect("==== < Playlist");
+                Idle(app, "Ember");
+                app.Type("tap Ember").Expect("==== Playlist Options", "picker Minutes: 02");
+            }
+        }
+
+        [Fact]
+        public void ColourBoxOpensTheWheelAndShowsTheChosenColour()
+        {
+            using (var app = new AppSession())
+            {
+                app.Connect();
+                Add(app, "Sunrise", "color_wheel");
+                var image = Image(Rows(app.Screen)[0]);
+                app.Type("tap Sunrise").Expect("==== Playlist Options", "box: #ffffff");
+                app.Type("tap box").Expect("==== Choose Color", "button: Ok");
+                var cell = Regex.Match(app.Screen, @"\[3\] box: (#\w{6})").Groups[1].Value;
+                app.Type("tap 3");
+                Until(app, s => s.TrimEnd().EndsWith("box: " + cell));
+                app.Type("tap Ok").Expect("==== Playlist Options", "box: " + cell);
+                app.Type("tap Save").Expect("==== < Playlist");
+                Until(app, s => Rows(s).Length == 1 && Image(Rows(s)[0]) != image);
+            }
+        }
+
+        [Fact]
+        public void PlaylistPagePlaysNeighboursReordersRemovesAndSetsTheBrightness()
+        {
+            using (var app = new AppSession())
+            {
+                app.Connect();
+                Add(app, "Ember", "3");
+                Add(app, "Ember", "4");
+                Add(app, "Sunrise", "color_wheel");
+                app.Expect("| Sunrise " + PlayingBg);
+                var first = Image(Rows(app.Screen)[0]);
+                var second = Image(Rows(app.Screen)[1]);
+                app.Type("tap previous").Expect(second + " | Ember " + PlayingBg);
+                app.Type("tap next").Expect("| Sunrise " + PlayingBg);
+
+                var time = After(app.Screen, "Remaining Play Time:");
+                app.Type("slide slider 8").Expect("slider: 8.00", "50%");
+                Until(app, s => After(s, "Remaining Play Time:") != time);
+                Assert.Matches("Aurora [^;]*brightness 64;", app.Type("garment list").Expect("Aurora").Recent);
+
+                app.Type("move 3 to 1");
+                Until(app, s => Rows(s)[0].Contains(second) && !s.Contains("(progress"));
+                app.Type("swipe Sunrise").Expect("button: Remove");
+                app.Type("tap Remove").Expect("---- dialog: Remove File?", "button: Leave");
+                app.Type("tap Remove");
+                Settled(app);
+                Assert.Equal(2, Rows(app.Screen).Length);
+                Assert.DoesNotContain("Sunrise", app.Screen);
+
+                Reconnect(app);
+                Assert.Equal(new[] { second, first }, Rows(app.Screen).Select(Image));
+                Assert.Contains("slider: 8.00", app.Screen);
+                app.Type("tap Design Shop").Expect("| Sunrise |");
+                app.Type("tap Sunrise").Expect("color_wheel.png | Cloud");
+            }
+        }
+
+        [Fact]
+        public void DeviceSettingsKeepTheNameToSixteenCharactersAndSaveNameAndShutdownTime()
+        {
+            using (var app = new AppSession())
+            {
+                app.Connect();
+                app.Type("tap Design Shop").Expect("toolbar: Device Settings");
+                app.Type("tap Device Settings").Expect("==== Device Settings", "entry: Aurora", "picker Display Shutdown Time: 15 minutes");
+                app.Type("type entry Nova").Expect("entry: Nova");
+                app.Type("pick Display 5 minutes").Expect("Display Shutdown Time: 5 minutes");
+                app.Type("tap Cancel").Expect("==== < Design Shop");
+                app.Type("tap Device Settings").Expect("entry: Aurora", "Display Shutdown Time: 15 minutes");
+
+                app.Type("type entry Nova Jacket 2024").Expect("entry: Nova Jacket 2024");
+                app.Type("type entry Nova Jacket 20245");
+                app.Type("pick Display 30 minutes").Expect("Display Shutdown Time: 30 minutes");
+                Assert.DoesNotContain("20245", app.Screen);
+                app.Type("tap Save").Expect("==== < Design Shop");
+                app.Type("back").Expect("==== < Playlist");
+                app.Type("back").Expect("==== < Devices", "| Nova Jacket 2024");
+
+                app.Type("tap Nova").ExpectWithin(60, "==== < Playlist");
+                app.Type("tap Design Shop").Expect("toolbar: Device Settings");
+                app.Type("tap Device Settings").Expect("entry: Nova Jacket 2024", "Display Shutdown Time: 30 minutes");
             }
         }
     }
