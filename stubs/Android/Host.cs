@@ -305,13 +305,23 @@ namespace Android.App
             _screen.Execute(verb, rest);
         }
 
+        /// <summary>A loading or progress dialog covers the page, as Acr's do on Android.</summary>
+        internal static bool IsBusy
+        {
+            get
+            {
+                lock (Statuses)
+                    return Statuses.Count > 0;
+            }
+        }
+
         static void Back()
         {
             lock (Dialogs)
             {
-                if (Dialogs.Count > 0)
+                if (Dialogs.Count > 0 || IsBusy)
                 {
-                    WriteLine("a dialog is open");
+                    WriteLine(IsBusy ? "busy" : "a dialog is open");
                     return;
                 }
             }

@@ -315,6 +315,11 @@ namespace Android.App
                 Host.WriteLine("a dialog is open");
                 return;
             }
+            if (!(item.Target is Host.Dialog) && Host.IsBusy)
+            {
+                Host.WriteLine("busy");
+                return;
+            }
             if (item.Target is VisualElement visual && !IsEnabled(visual))
             {
                 Host.WriteLine("disabled");

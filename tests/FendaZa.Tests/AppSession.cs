@@ -83,6 +83,13 @@ namespace FendaZa.Tests
 
         public AppSession Type(string command)
         {
+            // A loading or progress dialog covers the page: a user waits for it before touching the page again.
+            if (!command.StartsWith("garment") && command != "quit" && command != "sleep" && command != "resume")
+            {
+                var deadline = DateTime.Now.AddSeconds(60);
+                while ((Screen.Contains("\n(loading") || Screen.Contains("\n(progress")) && DateTime.Now < deadline)
+                    Thread.Sleep(50);
+            }
             lock (_output)
                 _mark = _output.Length;
             if (_typed != null)
@@ -149,9 +156,6 @@ namespace FendaZa.Tests
         {
             SignIn();
             Do("tap Allow", "button: Allow").Expect("| " + garment);
-            // Tapped after the app's own 2-second auto-connect wait (a loading line), so it does not connect twice.
-            for (int i = 0; i < 200 && Screen.Contains("(loading"); i++)
-                Thread.Sleep(50);
             Type("tap " + garment).ExpectWithin(60, "==== < Playlist");
             return this;
         }
