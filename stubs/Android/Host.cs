@@ -210,6 +210,7 @@ namespace Android.App
             {
                 if (Queue.TryTake(out var action, 20))
                 {
+                    _dirty = true;
                     try
                     {
                         action();
@@ -221,7 +222,7 @@ namespace Android.App
                 }
                 if (_quit)
                     break;
-                if (Queue.Count == 0 || DateTime.Now - _lastRender > TimeSpan.FromMilliseconds(250))
+                if (_dirty && (Queue.Count == 0 || DateTime.Now - _lastRender > TimeSpan.FromMilliseconds(250)))
                 {
                     try
                     {
