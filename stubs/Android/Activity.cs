@@ -80,10 +80,9 @@ namespace Android.App
         public Intent Intent { get; set; } = new Intent();
         public Android.Views.Window Window { get; } = new Android.Views.Window();
         public Android.Content.Res.Resources Resources { get; } = new Android.Content.Res.Resources();
-        public bool IsFinishing { get; private set; }
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
-        public void Finish() { IsFinishing = true; }
+        public void Finish() { }
         public void SetTheme(int resId) { }
 
         public virtual Android.Views.View OnCreateView(Android.Views.View parent, string name, Context context, Android.Util.IAttributeSet attrs)

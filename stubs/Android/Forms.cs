@@ -75,22 +75,6 @@ namespace Xamarin.Forms
         }
     }
 
-    class HeadlessTicker : Ticker
-    {
-        Timer _timer;
-
-        protected override void EnableTimer()
-        {
-            _timer = new Timer(_ => Host.Post(() => SendSignals()), null, 16, 16);
-        }
-
-        protected override void DisableTimer()
-        {
-            _timer?.Dispose();
-            _timer = null;
-        }
-    }
-
     class HeadlessPlatformServices : IPlatformServices
     {
         public bool IsInvokeRequired { get { return !Host.IsMainThread; } }
@@ -98,7 +82,7 @@ namespace Xamarin.Forms
         public OSAppTheme RequestedTheme { get { return OSAppTheme.Dark; } }
 
         public void BeginInvokeOnMainThread(Action action) { Host.Post(action); }
-        public Ticker CreateTicker() { return new HeadlessTicker(); }
+        public Ticker CreateTicker() { throw new NotSupportedException("No animations without a renderer"); }
         public Assembly[] GetAssemblies() { return AppDomain.CurrentDomain.GetAssemblies(); }
 
         public string GetHash(string input)

@@ -95,14 +95,10 @@ namespace Xamarin.Auth
             RedirectUrl = redirectUrl;
         }
 
-        /// <summary>Code flow with a token endpoint; its tokens include id_token and refresh_token.</summary>
         public OAuth2Authenticator(string clientId, string clientSecret, string scope, Uri authorizeUrl, Uri redirectUrl, Uri accessTokenUrl, bool isUsingNativeUI = false)
             : this(clientId, scope, authorizeUrl, redirectUrl)
         {
-            AccessTokenUrl = accessTokenUrl;
         }
-
-        internal Uri AccessTokenUrl { get; private set; }
 
         protected override void OnRedirect(Dictionary<string, string> values)
         {
@@ -115,13 +111,8 @@ namespace Xamarin.Auth
 
     public class OAuth1Authenticator : WebAuthenticator
     {
-        readonly string _consumerKey;
-        readonly string _consumerSecret;
-
         public OAuth1Authenticator(string consumerKey, string consumerSecret, Uri requestTokenUrl, Uri authorizeUrl, Uri accessTokenUrl, Uri redirectUrl)
         {
-            _consumerKey = consumerKey;
-            _consumerSecret = consumerSecret;
             AuthorizeUrl = authorizeUrl;
             RedirectUrl = redirectUrl;
         }
@@ -133,8 +124,6 @@ namespace Xamarin.Auth
                 OnError("Sign-in failed: the provider sent no oauth_token");
                 return;
             }
-            values["oauth_consumer_key"] = _consumerKey;
-            values["oauth_consumer_secret"] = _consumerSecret;
             OnSucceeded(new Account(null, values));
         }
     }

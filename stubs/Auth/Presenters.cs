@@ -25,11 +25,8 @@ namespace Xamarin.Auth.Presenters
                 answer = "?error=access_denied";
             else if (authenticator is OAuth1Authenticator)
                 answer = "?oauth_token=" + SignInService.Issue(user) + "&oauth_token_secret=" + SignInService.Issue(user);
-            else if (((OAuth2Authenticator)authenticator).AccessTokenUrl == null)
-                answer = "#access_token=" + SignInService.Issue(user) + "&token_type=bearer&expires_in=3600";
             else
-                answer = "#access_token=" + SignInService.Issue(user) + "&token_type=bearer&expires_in=3600&id_token=" +
-                         SignInService.Issue(user) + "&refresh_token=" + SignInService.Issue(user);
+                answer = "#access_token=" + SignInService.Issue(user) + "&token_type=bearer&expires_in=3600";
 
             var redirect = new Uri(authenticator.RedirectUrl.OriginalString + answer);
             Xamarin.Forms.Device.BeginInvokeOnMainThread(() => authenticator.OnPageLoading(redirect));

@@ -46,28 +46,15 @@ namespace Xamarin.Auth
             return user.Split('-').Select(n => char.ToUpperInvariant(n[0]) + n.Substring(1)).ToArray();
         }
 
-        const string TokenEndpoint = "POST https://www.googleapis.com/oauth2/v4/token";
         const string FacebookMe = "GET https://graph.facebook.com/me";
         const string TwitterCredentials = "GET https://api.twitter.com/1.1/account/verify_credentials.json";
-        const string GoogleUserInfo = "GET https://www.googleapis.com/oauth2/v2/userinfo";
 
         internal static string Answer(Request request)
         {
             var endpoint = request.Method + " " + request.Url.GetLeftPart(UriPartial.Path);
-            string user;
-            if (endpoint == TokenEndpoint)
-            {
-                user = request.Parameter("grant_type") == "refresh_token" ? UserOf(request.Parameter("refresh_token")) : null;
-                if (user == null)
-                    throw new Exception("400 Bad Request: invalid_grant");
-                return JsonConvert.SerializeObject(new Dictionary<string, object>
-                {
-                    { "access_token", Issue(user) }, { "id_token", Issue(user) }, { "expires_in", 3600 }, { "token_type", "Bearer" },
-                });
-            }
-            if (endpoint != FacebookMe && endpoint != TwitterCredentials && endpoint != GoogleUserInfo)
+            if (endpoint != FacebookMe && endpoint != TwitterCredentials)
                 throw new Exception("404 Not Found: " + endpoint);
-            user = UserOf(request.Token);
+            var user = UserOf(request.Token);
             if (user == null)
                 throw new Exception("401 Unauthorized: " + endpoint);
 
@@ -85,18 +72,11 @@ namespace Xamarin.Auth
                 if (fields != null)
                     info = info.Where(f => fields.Split(',').Contains(f.Key)).ToDictionary(f => f.Key, f => f.Value);
             }
-            else if (endpoint == TwitterCredentials)
+            else
             {
                 info = new Dictionary<string, object> { { "id_str", user }, { "name", name }, { "screen_name", user } };
                 if (request.Parameter("include_email") == "true")
                     info["email"] = email;
-            }
-            else
-            {
-                info = new Dictionary<string, object>
-                {
-                    { "id", user }, { "email", email }, { "verified_email", true }, { "name", name }, { "given_name", names[0] }, { "family_name", names.Last() },
-                };
             }
             return JsonConvert.SerializeObject(info);
         }

@@ -47,10 +47,7 @@ namespace Amazon.Lambda
             _credentials = credentials as CognitoAWSCredentials;
         }
 
-        /// <summary>
-        /// Runs the function named at the end of the ARN. A failing function answers with FunctionError set and the
-        /// error in the payload, as Lambda does; an unknown function is the service's error.
-        /// </summary>
+        /// <summary>Runs the function named at the end of the ARN; an unknown function is the service's error.</summary>
         public async Task<InvokeResponse> InvokeAsync(InvokeRequest request, CancellationToken cancellationToken = default(CancellationToken))
         {
             if (_credentials == null)
@@ -60,19 +57,8 @@ namespace Amazon.Lambda
             if (name != "LambdaCurrentTime" && name != "LambdaGetUser" && name != "LambdaGetProperties" && name != "LambdaSetProperties")
                 throw new AmazonLambdaException("Function not found: " + request.FunctionName, "ResourceNotFoundException", HttpStatusCode.NotFound);
 
-            var response = new InvokeResponse { StatusCode = 200 };
-            string result;
-            try
-            {
-                result = await Task.Run(() => Run(name, identity, request.Payload), cancellationToken);
-            }
-            catch (Exception e) when (e is JsonException || e is InvalidDataException)
-            {
-                response.FunctionError = "Unhandled";
-                result = JsonConvert.SerializeObject(new { errorMessage = e.Message, errorType = e.GetType().Name });
-            }
-            response.Payload = new MemoryStream(Encoding.UTF8.GetBytes(result));
-            return response;
+            var result = await Task.Run(() => Run(name, identity, request.Payload), cancellationToken);
+            return new InvokeResponse { Payload = new MemoryStream(Encoding.UTF8.GetBytes(result)) };
         }
 
         static string Run(string function, string identity, string payload)
@@ -139,8 +125,6 @@ namespace Amazon.Lambda.Model
 
     public class InvokeResponse
     {
-        public int StatusCode { get; set; }
-        public string FunctionError { get; set; }
         public MemoryStream Payload { get; set; }
     }
 }

@@ -7,8 +7,6 @@ using Android.App;
 
 namespace Acr.UserDialogs
 {
-    public enum MaskType { None, Clear, Black, Gradient }
-
     public interface IProgressDialog : IDisposable
     {
         string Title { get; set; }
@@ -22,10 +20,10 @@ namespace Acr.UserDialogs
     {
         Task AlertAsync(string message, string title = null, string okText = null, CancellationToken? cancelToken = null);
         Task<bool> ConfirmAsync(string message, string title = null, string okText = null, string cancelText = null, CancellationToken? cancelToken = null);
-        void ShowLoading(string title = null, MaskType? maskType = null);
+        void ShowLoading(string title = null);
         void HideLoading();
-        IProgressDialog Loading(string title = null, Action onCancel = null, string cancelText = null, bool show = true, MaskType? maskType = null);
-        IProgressDialog Progress(string title = null, Action onCancel = null, string cancelText = null, bool show = true, MaskType? maskType = null);
+        IProgressDialog Loading(string title = null, Action onCancel = null, string cancelText = null, bool show = true);
+        IProgressDialog Progress(string title = null, Action onCancel = null, string cancelText = null, bool show = true);
     }
 
     public static class UserDialogs
@@ -52,7 +50,7 @@ namespace Acr.UserDialogs
             return await Host.ShowDialog(title, message, new[] { okText ?? "OK", cancelText ?? "Cancel" }, cancelToken ?? CancellationToken.None) == 0;
         }
 
-        public void ShowLoading(string title = null, MaskType? maskType = null)
+        public void ShowLoading(string title = null)
         {
             if (_loading != null)
                 _loading.Title = title;
@@ -66,12 +64,12 @@ namespace Acr.UserDialogs
             _loading = null;
         }
 
-        public IProgressDialog Loading(string title = null, Action onCancel = null, string cancelText = null, bool show = true, MaskType? maskType = null)
+        public IProgressDialog Loading(string title = null, Action onCancel = null, string cancelText = null, bool show = true)
         {
             return new StatusDialog("loading", title, false, show);
         }
 
-        public IProgressDialog Progress(string title = null, Action onCancel = null, string cancelText = null, bool show = true, MaskType? maskType = null)
+        public IProgressDialog Progress(string title = null, Action onCancel = null, string cancelText = null, bool show = true)
         {
             return new StatusDialog("progress", title, true, show);
         }

@@ -134,6 +134,14 @@ namespace FendaZa.Tests
             }
         }
 
+        /// <summary>The text of the element printed right after the one holding the label.</summary>
+        public static string After(string screen, string label)
+        {
+            var lines = screen.Split('\n');
+            var i = Array.FindIndex(lines, l => l.Contains(label));
+            return System.Text.RegularExpressions.Regex.Replace(lines[i + 1], @"^\s*\[\d+\] ", "").Trim();
+        }
+
         /// <summary>Types the command once what it acts on is on the screen.</summary>
         public AppSession Do(string command, string waitFor)
         {

@@ -29,16 +29,9 @@ namespace FendaZa.Tests
             return app.Screen.Split('\n').Single(l => l.Contains("] row: ") && l.Contains("| " + name + " "));
         }
 
-        /// <summary>The text of the element printed right after the one holding the label.</summary>
-        static string After(AppSession app, string label)
-        {
-            var lines = app.Screen.Split('\n');
-            return Regex.Replace(lines[Array.FindIndex(lines, l => l.Contains(label)) + 1], @"^\[\d+\] ", "").Trim();
-        }
-
         static int RemainingMinutes(AppSession app)
         {
-            var time = Regex.Match(After(app, "Estimated Remaining Play Time:"), @"^(\d+):(\d\d):00$");
+            var time = Regex.Match(AppSession.After(app.Screen, "Estimated Remaining Play Time:"), @"^(\d+):(\d\d):00$");
             Assert.True(time.Success, app.Screen);
             return int.Parse(time.Groups[1].Value) * 60 + int.Parse(time.Groups[2].Value);
         }

@@ -23,14 +23,6 @@ namespace FendaZa.Tests
             return Regex.Match(line, @"image: \d+x\d+ #[0-9a-f]{6}").Value;
         }
 
-        /// <summary>The text of the element printed right after the one holding the label.</summary>
-        static string After(string screen, string label)
-        {
-            var lines = screen.Split('\n');
-            var i = Array.FindIndex(lines, l => l.Contains(label));
-            return Regex.Replace(lines[i + 1], @"^\s*\[\d+\] ", "").Trim();
-        }
-
         static void Until(AppSession app, Func<string, bool> test)
         {
             var deadline = DateTime.Now.AddSeconds(30);
@@ -150,13 +142,13 @@ namespace FendaZa.Tests
                 Add(app, "Ember", "row");
                 app.Type("tap Ember").Expect("==== Playlist Options", "picker Hours: 00", "picker Minutes: 00", "picker Seconds: 15", "slider: 15.97 of 15.97",
                                              "100%", "picker Play Speed: Normal", "picker Fade Speed: Fast", "picker Color Profile: Profile 1", "Typical Play Time");
-                var typical = After(app.Screen, "Typical Play Time");
+                var typical = AppSession.After(app.Screen, "Typical Play Time");
                 app.Type("pick Minutes 02").Expect("picker Minutes: 02");
                 app.Type("slide slider 8").Expect("slider: 8.00", "50%");
                 app.Type("pick Play Speed 200%").Expect("picker Play Speed: 200%");
                 app.Type("pick Fade Slow").Expect("picker Fade Speed: Slow");
                 app.Type("pick Color Profile 3").Expect("picker Color Profile: Profile 3");
-                Until(app, s => After(s, "Typical Play Time") != typical);
+                Until(app, s => AppSession.After(s, "Typical Play Time") != typical);
                 app.Type("tap Save").Expect("==== < Playlist");
                 Idle(app, "Ember");
 
@@ -204,9 +196,9 @@ namespace FendaZa.Tests
                 app.Type("tap previous").Expect(second + " | Ember " + PlayingBg);
                 app.Type("tap next").Expect("| Sunrise " + PlayingBg);
 
-                var time = After(app.Screen, "Remaining Play Time:");
+                var time = AppSession.After(app.Screen, "Remaining Play Time:");
                 app.Type("slide slider 8").Expect("slider: 8.00", "50%");
-                Until(app, s => After(s, "Remaining Play Time:") != time);
+                Until(app, s => AppSession.After(s, "Remaining Play Time:") != time);
                 Assert.Matches("Aurora [^;]*brightness 64;", app.Type("garment list").Expect("Aurora").Recent);
 
                 app.Type("move 3 to 1");
