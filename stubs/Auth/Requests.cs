@@ -1,4 +1,4 @@
-// Stand-in for Xamarin.Auth's OAuth requests, answered by the sign-in service stand-in: user info and token refreshes.
+// Stand-in for Xamarin.Auth's OAuth requests, answered by the sign-in service stand-in: user info.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -134,11 +134,13 @@ namespace FendaZa.Tests
             }
         }
 
-        /// <summary>The text of the element printed right after the one holding the label.</summary>
+        /// <summary>The text of the element printed right after the one holding the label; null when the label is not shown.</summary>
         public static string After(string screen, string label)
         {
             var lines = screen.Split('\n');
             var i = Array.FindIndex(lines, l => l.Contains(label));
+            if (i < 0)
+                return null;
             return System.Text.RegularExpressions.Regex.Replace(lines[i + 1], @"^\s*\[\d+\] ", "").Trim();
         }
 

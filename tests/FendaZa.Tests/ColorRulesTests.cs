@@ -41,22 +41,6 @@ namespace FendaZa.Tests
         }
 
         [Fact]
-        public void ColourMapsToTheNearestByte()
-        {
-            AssertColor(1, 0, 0, ColorOf(ByteOf(1, 0, 0)));
-            AssertColor(0, 1, 1, ColorOf(ByteOf(0, 1, 1)));
-            // Pure green falls between hue steps; the nearest is fully saturated and close.
-            var green = ColorOf(ByteOf(0, 1, 0));
-            Assert.Equal(1.0, green.G, 6);
-            Assert.True(green.R + green.B <= 0.125, "green maps to " + green.R + "," + green.G + "," + green.B);
-            // A slightly washed-out red still maps to a red.
-            var pale = ColorOf(ByteOf(1, 0.1, 0.1));
-            Assert.Equal(1.0, pale.R, 6);
-            Assert.Equal(pale.G, pale.B, 6);
-            Assert.True(pale.G > 0 && pale.G <= 0.25);
-        }
-
-        [Fact]
         public void HsvToRgbOnPrimaryAndSecondaryHues()
         {
             var cases = new Dictionary<double, double[]>

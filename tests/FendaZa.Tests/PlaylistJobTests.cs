@@ -148,7 +148,7 @@ namespace FendaZa.Tests
                 app.Type("pick Play Speed 200%").Expect("picker Play Speed: 200%");
                 app.Type("pick Fade Slow").Expect("picker Fade Speed: Slow");
                 app.Type("pick Color Profile 3").Expect("picker Color Profile: Profile 3");
-                Until(app, s => AppSession.After(s, "Typical Play Time") != typical);
+                Until(app, s => AppSession.After(s, "Typical Play Time") is string now && now != typical);
                 app.Type("tap Save").Expect("==== < Playlist");
                 Idle(app, "Ember");
 
@@ -198,7 +198,7 @@ namespace FendaZa.Tests
 
                 var time = AppSession.After(app.Screen, "Remaining Play Time:");
                 app.Type("slide slider 8").Expect("slider: 8.00", "50%");
-                Until(app, s => AppSession.After(s, "Remaining Play Time:") != time);
+                Until(app, s => AppSession.After(s, "Remaining Play Time:") is string now && now != time);
                 Assert.Matches("Aurora [^;]*brightness 64;", app.Type("garment list").Expect("Aurora").Recent);
 
                 app.Type("move 3 to 1");

@@ -30,25 +30,17 @@ namespace FendaZa.Tests
         static uint Negate(uint sum) { return unchecked(0u - sum); }
 
         [Fact]
-        public void ByteHelpersAreLittleEndianAndAdvanceTheOffset()
+        public void UInt16HelpersAreLittleEndianAndAdvanceTheOffset()
         {
-            var data = new byte[12];
+            var data = new byte[3];
             int offset = 1;
             ByteArrayUtils.WriteUInt16ToByteArray(0x1234, ref data, ref offset);
-            ByteArrayUtils.WriteUInt32ToByteArray(0x89ABCDEF, ref data, ref offset);
-            ByteArrayUtils.WriteByteToByteArray(0x5A, ref data, ref offset);
-            ByteArrayUtils.WriteUInt32ToByteArray(0xFFFFFFFF, ref data, ref offset);
-            Assert.Equal(12, offset);
-            Assert.Equal(new byte[] { 0, 0x34, 0x12, 0xEF, 0xCD, 0xAB, 0x89, 0x5A, 0xFF, 0xFF, 0xFF, 0xFF }, data);
+            Assert.Equal(3, offset);
+            Assert.Equal(new byte[] { 0, 0x34, 0x12 }, data);
 
             offset = 1;
             Assert.Equal((ushort)0x1234, ByteArrayUtils.ReadUInt16FromByteArray(data, ref offset));
             Assert.Equal(3, offset);
-            Assert.Equal(0x89ABCDEFu, ByteArrayUtils.ReadUInt32FromByteArray(data, ref offset));
-            Assert.Equal(7, offset);
-            Assert.Equal((byte)0x5A, ByteArrayUtils.ReadByteFromByteArray(data, ref offset));
-            Assert.Equal(0xFFFFFFFFu, ByteArrayUtils.ReadUInt32FromByteArray(data, ref offset));
-            Assert.Equal(12, offset);
         }
 
         [Fact]

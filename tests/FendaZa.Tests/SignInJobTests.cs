@@ -77,13 +77,20 @@ namespace FendaZa.Tests
         }
 
         [Fact]
-        public void SevenTapsOnTheLogoBeforeSignInSyncTheTestCatalogue()
+        public void SevenQuickTapsOnTheLogoSwitchTheCatalogueAndSignInSyncsTheTestOne()
         {
             using (var app = new AppSession())
             {
                 app.Expect("milelinlogo.png");
-                app.Type("tap milelinlogo.png 7").Expect("---- dialog", "  Test");
-                app.Type("tap OK").Expect("==== Sign In");
+                app.Type("tap milelinlogo.png 6");
+                Thread.Sleep(1500);
+                Assert.DoesNotContain("dialog", app.Recent);
+                foreach (var catalogue in new[] { "Test", "Normal", "Test" })
+                {
+                    app.Type("tap milelinlogo.png 7").Expect("---- dialog", "  " + catalogue);
+                    app.Type("tap OK").Expect("==== Sign In");
+                    Thread.Sleep(1200);
+                }
                 app.SignIn();
                 app.Quit();
                 using (var db = Database(app))

@@ -28,21 +28,5 @@ namespace FendaZa.Tests
                 app.Type("tap Suggestions").Expect("open mailto:suggestions@product.example?subject=Suggestion For Improvement");
             }
         }
-
-        [Fact]
-        public void SevenQuickTapsOnTheLogoSwitchTheCatalogue()
-        {
-            using (var app = new AppSession())
-            {
-                app.Expect("milelinlogo.png");
-                app.Type("tap milelinlogo.png 6");
-                System.Threading.Thread.Sleep(1500);
-                Assert.DoesNotContain("dialog", app.Recent);
-                app.Type("tap milelinlogo.png 7").Expect("---- dialog", "  Test");
-                app.Type("tap OK").Expect("==== Sign In");
-                System.Threading.Thread.Sleep(1200);
-                app.Type("tap milelinlogo.png 7").Expect("---- dialog", "  Normal");
-            }
-        }
     }
 }
