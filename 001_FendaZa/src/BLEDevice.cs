@@ -296,7 +296,9 @@ namespace FendaZa
         {
             Plugin.BLE.Abstractions.Trace.Message("Notification:  Playlist Control");
             var lastIndex = this.CurrentlyPlaying;
-            this.CurrentlyPlaying = (new AnimationCommand(e.Characteristic.Value)).FileIndex;
+            // As on connect, only a running playlist names an entry; a single file or idle is -1.
+            var playlistState = new AnimationCommand(e.Characteristic.Value);
+            this.CurrentlyPlaying = playlistState.Command == AnimationState.AnimationStatePlayingPlaylist ? playlistState.FileIndex : -1;
             this.CurrentlyPlayingFileChangeEvent?.Invoke(this, new CurrentlyPlayingFileChangeArgs(lastIndex, CurrentlyPlaying));
         }
         // This triggers when the brightness characteristic changes, most likely based on a press of the link button.
@@ -643,7 +645,7 @@ namespace FendaZa
 
                 try
                 {
-                    datatemp = await ReadGeneral(FileSystemState.FileSystemPlaylistRead, 0, (uint)FileTableNumBytes);
+                    datatemp = await ReadGeneral(FileSystemState.FileSystemPlaylistRead, 0, (uint)PlaylistTableNumBytes);
                     _playlistTable = new PlaylistTable(datatemp, PlaylistTableNumEntries, PlaylistTableNumBytes);
                 }
                 catch (CorruptDataException)

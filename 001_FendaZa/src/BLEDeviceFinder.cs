@@ -161,13 +161,14 @@ namespace FendaZa
 
             Task connectTask = _adapter.ConnectToDeviceAsync(device, connectParameters: new ConnectParameters(), cancellationToken: ts.Token);
             
-            // The connect call is cancelled on timeout, but if it loses the race and later fails,
-            // that failure is not observed here.
+            // The connect call is cancelled on timeout. A connect that ended within the limit is
+            // awaited, so its failure surfaces here.
             if (await Task.WhenAny(connectTask, Task.Delay(10000)) != connectTask)
             {
                 ts.Cancel();
                 throw new TimeoutException("Connection to device timed out");
             }
+            await connectTask;
 
             // The MTU request runs only after a connect within the limit, since it needs a live
             // link.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -81,15 +82,15 @@ namespace FendaZa
                 }
                 else if (attr.Name.Equals("DESIGN_RedContent"))
                 {
-                    retval.DesignRedContent = decimal.Parse(attr.Value);
+                    retval.DesignRedContent = decimal.Parse(attr.Value, CultureInfo.InvariantCulture);
                 }
                 else if (attr.Name.Equals("DESIGN_GreenContent"))
                 {
-                    retval.DesignGreenContent = decimal.Parse(attr.Value);
+                    retval.DesignGreenContent = decimal.Parse(attr.Value, CultureInfo.InvariantCulture);
                 }
                 else if (attr.Name.Equals("DESIGN_BlueContent"))
                 {
-                    retval.DesignBlueContent = decimal.Parse(attr.Value);
+                    retval.DesignBlueContent = decimal.Parse(attr.Value, CultureInfo.InvariantCulture);
                 }
                 else if (attr.Name.Equals("DESIGN_BasePrice"))
                 {

@@ -198,15 +198,18 @@ namespace FendaZa
             deleteDbButton.Clicked += DeleteDB_Clicked;
             saveDbButton.Clicked += SaveDb_Clicked;
 
-            // Releases WaitTillClosed when this page is popped. The handler stays attached to the
-            // shared navigation page after the page closes, so it is checked against this
-            // instance.
-            App.OurNavigationPage.Popped += (object sender, NavigationEventArgs args) => {
+            // Releases WaitTillClosed when this page is popped. The shared navigation page pops
+            // other pages too, so it is checked against this instance, and the handler then
+            // detaches itself.
+            EventHandler<NavigationEventArgs> popped = null;
+            popped = (object sender, NavigationEventArgs args) => {
                 if (args.Page == this)
                 {
+                    App.OurNavigationPage.Popped -= popped;
                     _waitHandle.Set();
                 }
             };
+            App.OurNavigationPage.Popped += popped;
         }
 
         private async void SaveDb_Clicked(object sender, EventArgs e)

@@ -189,7 +189,7 @@ namespace FendaZa
                 {
                     await BLEDeviceFinder.Instance.StartSearchForDevicesAsync(localToken);
                 }
-                catch (TaskCanceledException)
+                catch (OperationCanceledException)
                 {
                     // Cancellation is rethrown so the outer handler can end this run quietly.
                     // Other scan errors are shown to the user.
@@ -200,7 +200,7 @@ namespace FendaZa
                     await UserDialogs.Instance.AlertAsync(ex.Message, "Unable to scan for devices!", null, localToken);
                 }
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
                 // Returns without restoring the label or pull-to-refresh. The refresh or
                 // connection that cancelled this run owns that UI state.
@@ -399,7 +399,7 @@ namespace FendaZa
                         await UserDialogs.Instance.AlertAsync("Can not continue, try again.", "Location Denied", null, localToken);
                     }
                 }
-                catch (TaskCanceledException)
+                catch (OperationCanceledException)
                 {
                     throw;
                 }

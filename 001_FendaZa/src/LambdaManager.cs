@@ -60,7 +60,7 @@ namespace FendaZa
 		public async System.Threading.Tasks.Task<DateTime> LambdaCurrentTime()
 		{
 			// No input is sent, so the payload stays null.
-			var str = await LambdaCall(AWS_LAMBDA_CURRENT_TIME, null);
+			var str = await LambdaCall(AWS_LAMBDA_CURRENT_TIME, null) ?? throw new InvalidOperationException("Lambda call failed: " + AWS_LAMBDA_CURRENT_TIME);
 			// The payload is read as a tick count (100 ns units), not Unix seconds; "10000000"
 			// gives one second past DateTime.MinValue, marked UTC.
 			return new DateTime(long.Parse(str), DateTimeKind.Utc);
@@ -68,7 +68,7 @@ namespace FendaZa
 
 		public async System.Threading.Tasks.Task<Dictionary<string, string>> LambdaProperties()
 		{
-			return JsonConvert.DeserializeObject<Dictionary<string, string>>(await LambdaCall(AWS_LAMBDA_GET_PROPERTIES, null));
+			return JsonConvert.DeserializeObject<Dictionary<string, string>>(await LambdaCall(AWS_LAMBDA_GET_PROPERTIES, null) ?? throw new InvalidOperationException("Lambda call failed: " + AWS_LAMBDA_GET_PROPERTIES));
 		}
 
 		public async System.Threading.Tasks.Task<string> LambdaGetUser(string name, string firstName, string lastName, string email, string emailVerified, string gender, string location)

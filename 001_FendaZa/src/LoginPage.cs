@@ -376,6 +376,8 @@ namespace FendaZa
                             {
                                 responseJson = await response.Content.ReadAsStringAsync();
                             }
+                            response.Dispose();
+                            awsClient.Dispose();
 
                             Trace.Message("Refresh response: " + responseJson);
 
@@ -421,6 +423,9 @@ namespace FendaZa
             // The buttons stay disabled until the authenticator raises Completed or Error, so a
             // second provider cannot be started while one is in progress.
             loginButtonsEnabled = false;
+            // Signing in by hand ends the first appearance, so coming back from the devices page
+            // does not sign the saved account in again.
+            firstAppearance = false;
             // The provider name is kept here because the completion handler has no other record of
             // which provider was chosen. It is then stamped onto the account.
             AuthenticationState.AuthenticationProvider = authenticationProvider;
@@ -521,9 +526,13 @@ namespace FendaZa
 				authenticator.Error -= OnAuthError;
 			}
 
-            foreach (var key in e.Account.Properties.Keys)
+            // A sign-in page closed without signing in completes with no account.
+            if (e.Account != null)
             {
-                Trace.Message("Key: " + key);
+                foreach (var key in e.Account.Properties.Keys)
+                {
+                    Trace.Message("Key: " + key);
+                }
             }
 
 			if (e.IsAuthenticated)
@@ -535,6 +544,10 @@ namespace FendaZa
 
                 await GetAWSCredentialsForAuthenticatedUser(e.Account);
 			}
+            else
+            {
+                UserDialogs.Instance.HideLoading();
+            }
 
             loginButtonsEnabled = true;
 		}
@@ -634,6 +647,8 @@ namespace FendaZa
                             var responseJson = await awsResponse.Content.ReadAsStringAsync();
                             userJson = responseJson;
                         }
+                        awsResponse.Dispose();
+                        awsClient.Dispose();
 
                         // The login key is the user pool's identity-provider name. It must match
                         // the pool that issued the id_token.

@@ -356,14 +356,17 @@ namespace FendaZa
             _selectedColorPicker.SelectedIndexChanged += _selectedColorPicker_SelectedIndexChanged;
             
             // Signals WaitTillClosed when this page leaves the navigation stack, however it was
-            // closed.
-            App.OurNavigationPage.Popped += (sender, args) =>
+            // closed, and then detaches from the shared navigation page.
+            EventHandler<NavigationEventArgs> popped = null;
+            popped = (sender, args) =>
                                             {
                                                 if (args.Page == this)
                                                 {
+                                                    App.OurNavigationPage.Popped -= popped;
                                                     _waitHandle.Set();    
                                                 }
                                             };
+            App.OurNavigationPage.Popped += popped;
         }//PlaylistOptionsPage
 
         /// <summary>

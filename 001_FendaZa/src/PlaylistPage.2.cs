@@ -202,6 +202,13 @@ namespace FendaZa
                 PlaylistTableEntry playlistEntry = playlistPageDesign.PlaylistTableInfo;
 
                 int newIndex = _designList.IndexOf(playlistPageDesign);
+                // Rows leave out entries with no known design, so the entry's new device index is
+                // the one that follows the entry of the row now above it.
+                if (newIndex > 0)
+                {
+                    int aboveIndex = _bleDevice.GetPlaylistTableEntryList().IndexOf(_designList[newIndex - 1].PlaylistTableInfo);
+                    newIndex = aboveIndex < _bleDevice.GetPlaylistTableEntryList().IndexOf(playlistEntry) ? aboveIndex + 1 : aboveIndex;
+                }
                 if (newIndex >= 0 && _bleDevice.GetPlaylistTableEntryList().IndexOf(playlistEntry) != newIndex)
                 {
                     Plugin.BLE.Abstractions.Trace.Message($"Moving playlist entry to {newIndex}");
@@ -250,16 +257,27 @@ namespace FendaZa
         private void BLEDevice_CurrentlyPlayingFileChangeEvent(object sender, BLEDevice.CurrentlyPlayingFileChangeArgs e)
         {
             Plugin.BLE.Abstractions.Trace.Message("Got a playing file change event " + e.LastIndex + e.NewIndex);
-            // Both indices are bounds-checked, because either may be -1 or may fall outside the
-            // list after a refresh.
-            if (e.LastIndex >= 0 && e.LastIndex < _designList.Count)
+            // Both are device playlist indices; either may be -1, or an entry with no row.
+            if (RowOfPlaylistIndex(e.LastIndex) is PlaylistPageDesignData lastRow)
             {
-                _designList[e.LastIndex].Playing = false;
+                lastRow.Playing = false;
             }
-            if (e.NewIndex >= 0 && e.NewIndex < _designList.Count)
+            if (RowOfPlaylistIndex(e.NewIndex) is PlaylistPageDesignData newRow)
             {
-                _designList[e.NewIndex].Playing = true;
+                newRow.Playing = true;
             }
+        }
+
+        /// <summary>
+        /// The row of a device playlist index, or null when there is none: the index is -1 or out
+        /// of the table, or the entry has no known design and so no row.
+        /// </summary>
+        private PlaylistPageDesignData RowOfPlaylistIndex(int playlistIndex)
+        {
+            var playlist = _bleDevice.GetPlaylistTableEntryList();
+            if (playlistIndex < 0 || playlistIndex >= playlist.Count)
+                return null;
+            return _designList.FirstOrDefault(x => ReferenceEquals(x.PlaylistTableInfo, playlist[playlistIndex]));
         }
 
         /// <summary>
@@ -277,11 +295,12 @@ namespace FendaZa
                 // the last entry.
                 selectedIndex = currentlyPlaying - 1;
                 if (selectedIndex < 0)
-                    selectedIndex = _designList.Count - 1;
+                    selectedIndex = _bleDevice.GetPlaylistTableEntryList().Count - 1;
 
                 try
                 {
-                    _designListView.ScrollItemIntoView(_designList[selectedIndex]);
+                    if (RowOfPlaylistIndex(selectedIndex) is PlaylistPageDesignData row)
+                        _designListView.ScrollItemIntoView(row);
                     await _bleDevice.StartPlayingPlaylistAsyncThrows(selectedIndex);
                 }
                 catch (Exception ex)
@@ -303,12 +322,13 @@ namespace FendaZa
             if (_designList.Count > 0)
             {
                 selectedIndex = currentlyPlaying + 1;
-                if (selectedIndex >= _designList.Count)
+                if (selectedIndex >= _bleDevice.GetPlaylistTableEntryList().Count)
                     selectedIndex = 0;
 
                 try
                 {
-                    _designListView.ScrollItemIntoView(_designList[selectedIndex]);
+                    if (RowOfPlaylistIndex(selectedIndex) is PlaylistPageDesignData row)
+                        _designListView.ScrollItemIntoView(row);
                     await _bleDevice.StartPlayingPlaylistAsyncThrows(selectedIndex);
                 }
                 catch (Exception ex)
@@ -436,6 +456,7 @@ namespace FendaZa
             catch (Exception ex)
             {
                 await UserDialogs.Instance.AlertAsync(ex.Message, "Unable to edit playlist!");
+                _designListView.ItemTapped += DesignListView_ItemTapped;
                 return;
             }
 
@@ -458,10 +479,10 @@ namespace FendaZa
                 await _bleDevice.StartPlayingPlaylistAsyncThrows(_bleDevice.GetPlaylistTableEntryList().IndexOf(item.PlaylistTableInfo));
 
                 // This will update the play icon in the Design list
-                if (_bleDevice.CurrentlyPlaying >= 0 && _bleDevice.CurrentlyPlaying < _designList.Count)
+                if (RowOfPlaylistIndex(_bleDevice.CurrentlyPlaying) is PlaylistPageDesignData playingRow)
                 {
                     Plugin.BLE.Abstractions.Trace.Message($"ListView scrolling to row {_bleDevice.CurrentlyPlaying}");
-                    _designListView.ScrollItemIntoView(_designList[_bleDevice.CurrentlyPlaying]);
+                    _designListView.ScrollItemIntoView(playingRow);
                 }
             }
             catch (Exception ex)
@@ -554,9 +575,13 @@ namespace FendaZa
                 }
             }
 
-            _avgRedContent /= totalDuration;
-            _avgGreenContent /= totalDuration;
-            _avgBlueContent /= totalDuration;
+            // With no known design to weigh, the averages stay 0 rather than dividing by zero.
+            if (totalDuration > 0)
+            {
+                _avgRedContent /= totalDuration;
+                _avgGreenContent /= totalDuration;
+                _avgBlueContent /= totalDuration;
+            }
             UpdateDurationLabels();
 
             // Scrolls to the last row, so newly added designs are visible.

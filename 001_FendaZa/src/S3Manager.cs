@@ -107,8 +107,7 @@ namespace FendaZa
 
 
         /// <summary>
-        /// Failures are logged and swallowed, so the caller cannot tell a failed upload from a
-        /// successful one.
+        /// Failures are logged and rethrown to the caller.
         /// </summary>
         public async Task UploadAsync(String filepath, String bucket)
         {
@@ -122,10 +121,12 @@ namespace FendaZa
             catch (AmazonS3Exception ex)
             {
                 Plugin.BLE.Abstractions.Trace.Message("S3: Error encountered on server. Message:'{0}' when writing an object", ex.Message);
+                throw;
             }
             catch (System.Exception ex)
             {
                 Plugin.BLE.Abstractions.Trace.Message("S3: Unknown encountered on server. Message:'{0}' when writing an object", ex.Message);
+                throw;
             }
         }
 
@@ -142,7 +143,7 @@ namespace FendaZa
             {
                 RegionEndpoint = Amazon.RegionEndpoint.USEast1
             };
-            AmazonS3Client client = new AmazonS3Client(credentials, config);
+            using AmazonS3Client client = new AmazonS3Client(credentials, config);
             // Over an empty key list no task starts and WhenAll completes at once.
             foreach (var key in _fileNames)
             {

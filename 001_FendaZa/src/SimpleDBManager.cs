@@ -51,6 +51,23 @@ namespace FendaZa
             return (value ?? String.Empty).Replace("`", "``");
         }
 
+        /// <summary>
+        /// A select answers one page at a time and hands on a NextToken while more rows match, so
+        /// the pages are followed and their items gathered into the last response.
+        /// </summary>
+        private async Task<SelectResponse> SelectAllPagesAsync(SelectRequest request)
+        {
+            var response = await Client.SelectAsync(request);
+            while (response.NextToken != null)
+            {
+                request.NextToken = response.NextToken;
+                var next = await Client.SelectAsync(request);
+                next.Items.InsertRange(0, response.Items);
+                response = next;
+            }
+            return response;
+        }
+
         private async Task SynchronizeDeviceTableAdditions(String lang, int lastSynch)
         {
 
@@ -65,7 +82,7 @@ namespace FendaZa
 
             var request = new Amazon.SimpleDB.Model.SelectRequest(selectExpression.ToString());
 
-            var response = await Client.SelectAsync(request);
+            var response = await SelectAllPagesAsync(request);
 
             foreach (var item in response.Items)
             {
@@ -93,7 +110,7 @@ namespace FendaZa
 
             var request = new Amazon.SimpleDB.Model.SelectRequest(selectExpression.ToString());
 
-            var response = await Client.SelectAsync(request);
+            var response = await SelectAllPagesAsync(request);
 
             foreach (var item in response.Items)
             {
@@ -121,7 +138,7 @@ namespace FendaZa
 
             var request = new Amazon.SimpleDB.Model.SelectRequest(selectExpression.ToString());
 
-            var response = await Client.SelectAsync(request);
+            var response = await SelectAllPagesAsync(request);
 
             foreach (var item in response.Items)
             {
@@ -139,13 +156,15 @@ namespace FendaZa
 
             StringBuilder selectExpression = new StringBuilder();
 
-            selectExpression.AppendFormat("SELECT * FROM `FirmwareInfo_{0}` WHERE FIRMWARE_Deleted = '1' and FIRMWARE_DateReleased >= '{1}'", EscapeDomainPart(lang), lastSynch);
+            // Firmware carries no update date and a deletion keeps its release date, so every
+            // deleted firmware is selected.
+            selectExpression.AppendFormat("SELECT * FROM `FirmwareInfo_{0}` WHERE FIRMWARE_Deleted = '1'", EscapeDomainPart(lang));
 
             Plugin.BLE.Abstractions.Trace.Message("Delete: Running select - " + selectExpression.ToString());
 
             var request = new Amazon.SimpleDB.Model.SelectRequest(selectExpression.ToString());
 
-            var response = await Client.SelectAsync(request);
+            var response = await SelectAllPagesAsync(request);
 
             foreach (var item in response.Items)
             {
@@ -163,15 +182,14 @@ namespace FendaZa
 
             StringBuilder selectExpression = new StringBuilder();
 
-            // Returns at most 1000 rows and no NextToken is followed, so any further changed
-            // designs wait for a later pass.
+            // Returns at most 1000 rows a page; SelectAllPagesAsync follows the rest.
             selectExpression.AppendFormat("SELECT * FROM `DesignInfo_{0}` WHERE DESIGN_Deleted = '0' and DESIGN_DateUpdated >= '{1}' LIMIT 1000", EscapeDomainPart(lang), lastSynch);
 
             Plugin.BLE.Abstractions.Trace.Message("Synch: Running select - " + selectExpression.ToString());
 
             var request = new Amazon.SimpleDB.Model.SelectRequest(selectExpression.ToString());
 
-            var response = await Client.SelectAsync(request);
+            var response = await SelectAllPagesAsync(request);
 
             // At most 10 designs are built at once; each slot is freed in
             // InsertOrReplaceDesignInfo's finally block.
@@ -218,7 +236,7 @@ namespace FendaZa
 
             var request = new Amazon.SimpleDB.Model.SelectRequest(selectExpression.ToString());
 
-            var response = await Client.SelectAsync(request);
+            var response = await SelectAllPagesAsync(request);
 
             foreach (var item in response.Items)
             {

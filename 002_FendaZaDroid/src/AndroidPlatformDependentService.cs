@@ -51,8 +51,10 @@ namespace FendaZa.Droid
         {
 
             // Decoded bitmaps may be immutable, so a mutable ARGB_8888 copy is taken before
-            // SetPixel is used.
-            Bitmap b2 = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length).Copy(Bitmap.Config.Argb8888, true);
+            // SetPixel is used; the decoded one is released at once.
+            Bitmap decoded = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length);
+            Bitmap b2 = decoded.Copy(Bitmap.Config.Argb8888, true);
+            decoded.Dispose();
 
             for (int row = 0; row < b2.Height; row++)
             {
@@ -96,16 +98,18 @@ namespace FendaZa.Droid
             }
             var res = new MemoryStream();
             b2.Compress(Bitmap.CompressFormat.Png, 100, res);
-            // GetBuffer returns the whole internal buffer, which can be longer than the PNG data
-            // written.
-            return res.GetBuffer();
+            b2.Dispose();
+            // ToArray holds just the PNG data written, not the stream's whole buffer.
+            return res.ToArray();
             
         }
 
         public byte[] ImageColorizer(byte[] imageData, byte red, byte green, byte blue )
         {
 
-            Bitmap b2 = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length).Copy(Bitmap.Config.Argb8888, true);
+            Bitmap decoded = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length);
+            Bitmap b2 = decoded.Copy(Bitmap.Config.Argb8888, true);
+            decoded.Dispose();
 
             for (int row = 0; row < b2.Height; row++)
             {
@@ -127,7 +131,8 @@ namespace FendaZa.Droid
             }
             var res = new MemoryStream();
             b2.Compress(Bitmap.CompressFormat.Png, 100, res);
-            return res.GetBuffer();
+            b2.Dispose();
+            return res.ToArray();
 
         }
     }

@@ -54,13 +54,15 @@ namespace FendaZa.Droid
             }
             else
             {
-                // The raw resource bytes are copied unchanged into a new file at dbPath, then the
-                // connection is opened.
-                var dbStream =  Resources.OpenRawResource(Resource.Drawable.Lucent);
-                var dbFile = System.IO.File.Create(dbPath);
-                dbStream.CopyTo(dbFile);
-                dbStream.Close();
-                dbFile.Close();
+                // The raw resource bytes are copied unchanged into a new file beside dbPath, which
+                // takes dbPath's name only once whole, so a copy cut short is made again on the
+                // next start. Then the connection is opened.
+                using (var dbStream =  Resources.OpenRawResource(Resource.Drawable.Lucent))
+                using (var dbFile = System.IO.File.Create(dbPath + ".part"))
+                {
+                    dbStream.CopyTo(dbFile);
+                }
+                System.IO.File.Move(dbPath + ".part", dbPath);
                 App.GarroViaDataBase = new SQLiteConnection(dbPath);
             }
             // CurrentActivity must be initialised before LoadApplication so shared code can reach

@@ -44,10 +44,11 @@ namespace Amazon.SimpleDB
             if (_credentials == null)
                 throw new AmazonSimpleDBException("The request has no credentials.", "AuthMissingFailure");
             _credentials.RequireIdentity();
-            return await Task.Run(() => Select(request.SelectExpression), cancellationToken);
+            return await Task.Run(() => Select(request.SelectExpression, request.NextToken), cancellationToken);
         }
 
-        static SelectResponse Select(string expression)
+        /// <summary>A page holds LIMIT items (100 without one); NextToken is where the next page starts.</summary>
+        static SelectResponse Select(string expression, string nextToken)
         {
             var tokens = new List<string>();
             var at = 0;
@@ -86,9 +87,12 @@ namespace Amazon.SimpleDB
             if (!LoadDomains().TryGetValue(domainName, out domain))
                 throw new AmazonSimpleDBException("The specified domain does not exist.", "NoSuchDomain");
 
+            var matching = domain.Where(item => conditions.All(c => c(item.Attributes))).ToList();
+            var start = nextToken == null ? 0 : int.Parse(nextToken);
             return new SelectResponse
             {
-                Items = domain.Where(item => conditions.All(c => c(item.Attributes))).Take(limit)
+                NextToken = start + limit < matching.Count ? (start + limit).ToString() : null,
+                Items = matching.Skip(start).Take(limit)
                     .Select(item => new Item
                     {
                         Name = item.Name,
@@ -160,11 +164,13 @@ namespace Amazon.SimpleDB.Model
         }
 
         public string SelectExpression { get; set; }
+        public string NextToken { get; set; }
     }
 
     public class SelectResponse
     {
         public List<Item> Items { get; set; }
+        public string NextToken { get; set; }
     }
 
     public class Item

@@ -22,7 +22,7 @@ namespace FendaZa.Tests
 
         public string Home { get; }
 
-        public AppSession(string home = null, string devices = null)
+        public AppSession(string home = null, string devices = null, string cloud = null, string locale = null)
         {
             Home = home ?? Directory.CreateTempSubdirectory("fendaza-").FullName;
             var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Launcher.dll"))
@@ -35,6 +35,10 @@ namespace FendaZa.Tests
             start.Environment["HOME"] = Home;
             if (devices != null)
                 start.Environment["BLE_DEVICES"] = devices;
+            if (cloud != null)
+                start.Environment["SIMPLEDB_DATA"] = cloud;
+            if (locale != null)
+                start.Environment["LC_ALL"] = locale;
             _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.ErrorDataReceived += (s, e) => { lock (_output) _output.AppendLine("stderr: " + e.Data); };

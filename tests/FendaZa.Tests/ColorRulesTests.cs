@@ -103,11 +103,19 @@ namespace FendaZa.Tests
             };
             foreach (var profile in expected)
             {
-                var image = Png.Open(service.ImageColorProfiler(png, profile.Key));
+                var image = Png.Open(WholePng(service.ImageColorProfiler(png, profile.Key)));
                 var p0 = image.GetPixel(0, 0);
                 var p1 = image.GetPixel(1, 0);
                 Assert.Equal(profile.Value, new[] { p0.R, p0.G, p0.B, p1.R, p1.G, p1.B });
             }
+            WholePng(service.ImageColorizer(png, 255, 128, 0));
+        }
+
+        /// <summary>The image's bytes end with the PNG's closing IEND chunk: nothing of a larger buffer follows.</summary>
+        static byte[] WholePng(byte[] data)
+        {
+            Assert.Equal(new byte[] { 0x49, 0x45, 0x4E, 0x44, 0xAE, 0x42, 0x60, 0x82 }, data[^8..]);
+            return data;
         }
     }
 }

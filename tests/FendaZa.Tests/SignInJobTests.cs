@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using SQLite;
 using Xunit;
 
@@ -25,6 +27,11 @@ namespace FendaZa.Tests
                 app.Expect("You must sign in");
                 app.Type("tap " + provider).Expect("---- dialog: " + provider, "button: Sign in", "button: Cancel");
                 app.Type("tap Sign in").ExpectWithin(60, "==== < Devices");
+                app.Do("tap Allow", "button: Allow").Expect("Click to Search Again");
+                app.Type("back").Expect("==== Sign In");
+                Thread.Sleep(3000);
+                Assert.DoesNotContain("Signing in", app.Recent);
+                Assert.StartsWith("==== Sign In", app.Screen);
                 app.Quit();
                 using (var db = Database(app))
                 {
@@ -63,16 +70,44 @@ namespace FendaZa.Tests
         [Fact]
         public void NextStartSignsInSilentlyWithTheSavedAccount()
         {
+            // More changed devices and designs than one select page holds, with a content of 0.5 read on a phone
+            // whose numbers are written 0,5.
+            var catalogue = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "cloud", "simpledb.json")));
+            for (var key = 100; key < 1100; key++)
+            {
+                if (key < 250)
+                    ((JArray)catalogue["DeviceInfo_EN"]).Add(JObject.FromObject(new { Name = "device-" + key, Attributes = new Dictionary<string, string>
+                        { { "DEVICE_Key", key.ToString() }, { "DEVICE_DateUpdated", "4529000" }, { "DEVICE_BLE_Name", "LW-" + key }, { "DEVICE_Deleted", "0" } } }));
+                ((JArray)catalogue["DesignInfo_EN"]).Add(JObject.FromObject(new { Name = "design-" + key, Attributes = new Dictionary<string, string>
+                    { { "DESIGN_Key", key.ToString() }, { "DESIGN_DateUpdated", "4529500" }, { "DESIGN_DEVICE_Key", "99" }, { "DESIGN_RedContent", "0.5" }, { "DESIGN_Deleted", "0" } } }));
+            }
+            var cloud = Path.Combine(Directory.CreateTempSubdirectory("fendaza-cloud-").FullName, "simpledb.json");
+            File.WriteAllText(cloud, catalogue.ToString());
+
             string home;
-            using (var first = new AppSession())
+            using (var first = new AppSession(cloud: cloud, locale: "de_DE.UTF-8"))
             {
                 home = first.Home;
                 first.SignIn("Facebook");
+                first.Quit();
+                using (var db = Database(first))
+                {
+                    Assert.Equal(151, db.Table<DeviceInfo>().Count());
+                    Assert.Equal(1003, db.Table<DesignInfo>().Count());
+                    Assert.Equal(0.5m, db.Find<DesignInfo>(1099).DesignRedContent);
+                }
             }
-            using (var next = new AppSession(home: home))
+
+            // The firmware, released before that sync, is deleted in the cloud afterwards.
+            catalogue["FirmwareInfo_EN"][0]["Attributes"]["FIRMWARE_Deleted"] = "1";
+            File.WriteAllText(cloud, catalogue.ToString());
+            using (var next = new AppSession(home: home, cloud: cloud))
             {
                 next.ExpectWithin(60, "(loading: Signing in)", "==== < Devices");
                 Assert.DoesNotContain("dialog: Facebook", next.Output);
+                next.Quit();
+                using (var db = Database(next))
+                    Assert.Empty(db.Table<FirmwareInfo>());
             }
         }
 
