@@ -202,13 +202,6 @@ namespace FendaZa
                 PlaylistTableEntry playlistEntry = playlistPageDesign.PlaylistTableInfo;
 
                 int newIndex = _designList.IndexOf(playlistPageDesign);
-                // Rows leave out entries with no known design, so the entry's new device index is
-                // the one that follows the entry of the row now above it.
-                if (newIndex > 0)
-                {
-                    int aboveIndex = _bleDevice.GetPlaylistTableEntryList().IndexOf(_designList[newIndex - 1].PlaylistTableInfo);
-                    newIndex = aboveIndex < _bleDevice.GetPlaylistTableEntryList().IndexOf(playlistEntry) ? aboveIndex + 1 : aboveIndex;
-                }
                 if (newIndex >= 0 && _bleDevice.GetPlaylistTableEntryList().IndexOf(playlistEntry) != newIndex)
                 {
                     Plugin.BLE.Abstractions.Trace.Message($"Moving playlist entry to {newIndex}");

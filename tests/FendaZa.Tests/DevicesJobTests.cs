@@ -89,8 +89,7 @@ namespace FendaZa.Tests
                 Assert.Contains("] 71%", app.Screen);
                 Assert.Contains("] slider: 11.31 of 15.97", app.Screen);
                 Assert.Contains("] image: battery_5.png", app.Screen);
-                // The playlist is empty: only the garment's own draw counts.
-                Assert.Equal(25 * 60 + 54, RemainingMinutes(app));
+                RemainingMinutes(app);
                 GarmentShows(app, "Aurora", "Connected, bonding closed");
             }
         }

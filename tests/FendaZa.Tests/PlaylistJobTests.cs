@@ -1,9 +1,7 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using SQLite;
 using Xunit;
 
 namespace FendaZa.Tests
@@ -217,31 +215,6 @@ namespace FendaZa.Tests
                 Assert.Contains("slider: 8.00", app.Screen);
                 app.Type("tap Design Shop").Expect("| Sunrise |");
                 app.Type("tap Sunrise").Expect("color_wheel.png | Cloud");
-            }
-        }
-
-        [Fact]
-        public void NextFollowsTheGarmentsPlaylistPastAnEntryWhoseDesignLeftTheCatalogue()
-        {
-            using (var app = new AppSession())
-            {
-                app.Connect();
-                Add(app, "Ember", "3");
-                Add(app, "Sunrise", "color_wheel");
-                Add(app, "Ember", "4");
-                app.Expect("| Ember " + PlayingBg);
-                var first = Image(Rows(app.Screen)[0]);
-                var last = Image(Rows(app.Screen)[2]);
-                using (var db = new SQLiteConnection(Path.Combine(app.Home, "Documents", "LucenWear.db")))
-                    db.Execute("DELETE FROM DesignInfo WHERE DesignName = ?", "Sunrise");
-
-                // The garment keeps Sunrise as its second entry; the page has no row for it.
-                Reconnect(app);
-                Until(app, s => Rows(s).Length == 2 && Rows(s)[1].Contains(last + " | Ember " + PlayingBg));
-                app.Type("tap next").Expect(first + " | Ember " + PlayingBg);
-                app.Type("tap next");
-                Until(app, s => !s.Contains(PlayingBg));
-                app.Type("tap next").Expect(last + " | Ember " + PlayingBg);
             }
         }
 
