@@ -438,7 +438,7 @@ namespace FendaZa
             SupportsLargeWrite = ByteArrayUtils.ReadByteFromByteArray(data, ref i) != 0;
         }
 
-        public async Task SetBrightnesAsyncThrows(byte brightness)
+        public async Task SetBrightnessAsyncThrows(byte brightness)
         {
             await CharacteristicBrightness.WriteAsyncThrows(new byte[] { brightness }, 2500);
             Brightness = brightness;

@@ -88,13 +88,13 @@ namespace FendaZa
                     if (angle < 0)
                         angle += 360.0;
 
-                    var rgb2 = HSVColor2RGBColor(new HSVColor { H = angle, S = d, V = 1 });
+                    var rgb = HSVColor2RGBColor(new HSVColor { H = angle, S = d, V = 1 });
 
                     // convert back to an RGB value in the colorwheel's space so we don't overpower
                     // the channel
-                    rgb2 = HueByteToRGBColor(RGBColorToHueByte(rgb2));
+                    rgb = HueByteToRGBColor(RGBColorToHueByte(rgb));
 
-                    var box = new BoxView { Color = Color.FromRgb(rgb2.R, rgb2.G, rgb2.B) };
+                    var box = new BoxView { Color = Color.FromRgb(rgb.R, rgb.G, rgb.B) };
 
                     var tapGestureRecognizer = new TapGestureRecognizer()
                     {

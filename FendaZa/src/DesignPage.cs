@@ -246,12 +246,12 @@ namespace FendaZa
 		}
 
 		async public void DeleteCell_Clicked(object sender, EventArgs e) {
-			var lfteSource = (FileTableEntry)((Button)sender).CommandParameter;
+			var fileTableEntry = (FileTableEntry)((Button)sender).CommandParameter;
 			var deleteFromPlaylist = false;
 			// When the file is in the playlist, the user must confirm removing it from there too;
 			// declining cancels the whole delete, so a file in the playlist is never deleted
 			// alone.
-			if (_bleDevice.GetPlaylistTableEntryList().Where(x => x.FileId == lfteSource.FileId).Count() > 0) {
+			if (_bleDevice.GetPlaylistTableEntryList().Where(x => x.FileId == fileTableEntry.FileId).Count() > 0) {
 				deleteFromPlaylist = await UserDialogs.Instance.ConfirmAsync ("This design is used in your playlist.  Do you to remove it from your playlist?", "Remove from Playlist?", "Remove", "Cancel");
 				if (!deleteFromPlaylist)
 					return;
@@ -262,10 +262,10 @@ namespace FendaZa
 						progress.Title = "Removing from Playlist";
 						// Playlist entries are removed before the file, so the playlist never
 						// refers to a deleted file while this runs.
-						await _bleDevice.DeletePlaylistTableEntriesMatchingIdThrows (lfteSource.FileId, progress);
+						await _bleDevice.DeletePlaylistTableEntriesMatchingIdThrows (fileTableEntry.FileId, progress);
 					}
 					progress.Title = "Removing File";
-					await _bleDevice.DeleteFileThrows (lfteSource.FileId, progress);
+					await _bleDevice.DeleteFileThrows (fileTableEntry.FileId, progress);
 				}
 			} catch (Exception ex) {
 				await UserDialogs.Instance.AlertAsync ("If problem persists, go back to 'Devices' page and reconnect. (" + ex.Message + ")", "Operation Failed!");

@@ -24,8 +24,8 @@ namespace FendaZa
         Picker _sleepTimePicker;
         private class OptionValue
         {
-            public int _deviceValue { get; set; }
-            public string _guiText { get; set; }
+            public int DeviceValue { get; set; }
+            public string GuiText { get; set; }
         }
 
         /// <summary>
@@ -34,10 +34,10 @@ namespace FendaZa
         /// </summary>
         List<OptionValue> _sleepOptions = new List<OptionValue>
         {
-            new OptionValue() {_deviceValue = 300, _guiText = "5 minutes" },
-            new OptionValue() {_deviceValue = 900, _guiText = "15 minutes" },
-            new OptionValue() {_deviceValue = 1800, _guiText = "30 minutes" },
-            new OptionValue() {_deviceValue = 0, _guiText = "Disabled" },
+            new OptionValue() {DeviceValue = 300, GuiText = "5 minutes" },
+            new OptionValue() {DeviceValue = 900, GuiText = "15 minutes" },
+            new OptionValue() {DeviceValue = 1800, GuiText = "30 minutes" },
+            new OptionValue() {DeviceValue = 0, GuiText = "Disabled" },
         };
 
         public DeviceSettingsPage(BLEDevice device)
@@ -68,15 +68,15 @@ namespace FendaZa
 
             foreach (OptionValue value in _sleepOptions)
             {
-                _sleepTimePicker.Items.Add(value._guiText);
+                _sleepTimePicker.Items.Add(value.GuiText);
             }
 
             // A device sleep time that matches no option falls back to the 900 entry, so the
             // picker always starts with a valid selection and Save never indexes with -1.
-            int sleepIndex = _sleepOptions.FindIndex((OptionValue x) => x._deviceValue == _bleDevice.SleepTime);
+            int sleepIndex = _sleepOptions.FindIndex((OptionValue x) => x.DeviceValue == _bleDevice.SleepTime);
             if(sleepIndex == -1)
             {
-                sleepIndex = _sleepOptions.FindIndex((OptionValue x) => x._deviceValue == 900);
+                sleepIndex = _sleepOptions.FindIndex((OptionValue x) => x.DeviceValue == 900);
             }
             _sleepTimePicker.SelectedIndex = sleepIndex;
 
@@ -384,7 +384,7 @@ namespace FendaZa
                     // because both calls share one try.
                     await _bleDevice.SetDeviceNameAsyncThrows(_deviceName.Text);
 
-                    int sleepValue = _sleepOptions[_sleepTimePicker.SelectedIndex]._deviceValue;
+                    int sleepValue = _sleepOptions[_sleepTimePicker.SelectedIndex].DeviceValue;
                     // Power-off time is twice the shutdown time, and stays 0 when disabled: 300
                     // gives 600, 900 gives 1800.
                     int poweroffValue = (sleepValue != 0 ? sleepValue * 2 : 0);

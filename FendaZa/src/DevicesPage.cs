@@ -99,7 +99,7 @@ namespace FendaZa
             needHelpGesture.Tapped += (x, y) => { Device.OpenUri(new Uri("https://vendor.example/pages/faq_app")); };
             needHelpLabel.GestureRecognizers.Add(needHelpGesture);
             var scanningGesture = new TapGestureRecognizer();
-            scanningGesture.Tapped += _scallingLabel_Clicked;
+            scanningGesture.Tapped += _scanningLabel_Clicked;
             _scanningLabel.GestureRecognizers.Add(scanningGesture);
         }
 
@@ -137,7 +137,7 @@ namespace FendaZa
             }
         }
 
-        private void _scallingLabel_Clicked(object sender, EventArgs e)
+        private void _scanningLabel_Clicked(object sender, EventArgs e)
         {
             // The label is disabled while a scan runs, so taps only start a new search after the
             // current one has finished.

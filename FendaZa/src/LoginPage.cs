@@ -570,7 +570,7 @@ namespace FendaZa
             loginButtonsEnabled = true;
 		}
 
-        private async Task GetAWSCredentialsForAuthenticatedUser(Account account, bool displayErrorMesssages = true)
+        private async Task GetAWSCredentialsForAuthenticatedUser(Account account, bool displayErrorMessages = true)
         {
             var awsCredentials = new CognitoAWSCredentials("YOUR_IDENTITY_POOL_ID", RegionEndpoint.USEast1);
             // Cached identity data is cleared first, so a previously signed-in user's identity is
@@ -670,7 +670,7 @@ namespace FendaZa
 
                 // The silent sign-in paths pass false here, so a stale saved session fails quietly
                 // instead of alerting.
-                if (displayErrorMesssages)
+                if (displayErrorMessages)
                 {
                     await UserDialogs.Instance.AlertAsync("Unable to get account information.  Please try again.", "Login Error", "OK");
                 }
@@ -717,7 +717,7 @@ namespace FendaZa
 
                 UserDialogs.Instance.HideLoading();
 
-                if (displayErrorMesssages)
+                if (displayErrorMessages)
                 {
                     await UserDialogs.Instance.AlertAsync("Unable to log into app services.  Please try again.", "Login Error", "OK");
                 }

@@ -16,8 +16,8 @@ namespace FendaZa
         private BLEDevice _ourBLEDevice = null;
         private class OptionValue
         {
-            public int _deviceValue { get; set; }
-            public string _guiText { get; set; }
+            public int DeviceValue { get; set; }
+            public string GuiText { get; set; }
         }
         /// <summary>
         /// Device speed values fall as playback gets faster: 32 is normal speed, 64 is half and 16
@@ -25,38 +25,38 @@ namespace FendaZa
         /// </summary>
         private List<OptionValue> _speedOptions = new List<OptionValue> {
                                                                             new OptionValue {
-                                                                                             _deviceValue = 128, _guiText = "25%"
+                                                                                             DeviceValue = 128, GuiText = "25%"
                                                                                             }
                                                                             ,new OptionValue {
-                                                                                              _deviceValue = 64,_guiText = "50%"
+                                                                                              DeviceValue = 64,GuiText = "50%"
                                                                                               }
                                                                             ,new OptionValue {
-                                                                                              _deviceValue = 43,_guiText = "75%"
+                                                                                              DeviceValue = 43,GuiText = "75%"
                                                                                               }
                                                                             ,new OptionValue {
-                                                                                              _deviceValue = 32,_guiText = "Normal"
+                                                                                              DeviceValue = 32,GuiText = "Normal"
                                                                                               }
                                                                             ,new OptionValue {
-                                                                                              _deviceValue = 21,_guiText = "150%"
+                                                                                              DeviceValue = 21,GuiText = "150%"
                                                                                               }
                                                                             ,new OptionValue {
-                                                                                              _deviceValue = 16,_guiText = "200%"
+                                                                                              DeviceValue = 16,GuiText = "200%"
                                                                                               }
                                                                             ,new OptionValue {
-                                                                                              _deviceValue = 11,_guiText = "300%"
+                                                                                              DeviceValue = 11,GuiText = "300%"
                                                                                               }};
         /// <summary>
         /// Device fade values shown as fade types; 255 stands for no fade.
         /// </summary>
         private List<OptionValue> _fadeOptions = new List<OptionValue> {
                                                                             new OptionValue {
-                                                                                             _deviceValue = 255, _guiText = "Immediate"
+                                                                                             DeviceValue = 255, GuiText = "Immediate"
                                                                                             }
                                                                             ,new OptionValue {
-                                                                                              _deviceValue = 3,_guiText = "Fast"
+                                                                                              DeviceValue = 3,GuiText = "Fast"
                                                                                               }
                                                                             ,new OptionValue {
-                                                                                              _deviceValue = 1,_guiText = "Slow"
+                                                                                              DeviceValue = 1,GuiText = "Slow"
                                                                                               }};
 
         Picker _hours = new Picker
@@ -189,7 +189,7 @@ namespace FendaZa
 
             foreach (var item in _speedOptions)
             {
-                _speed.Items.Add(item._guiText);
+                _speed.Items.Add(item.GuiText);
             }
 
             var fadeSpeedContent = new StackLayout
@@ -206,7 +206,7 @@ namespace FendaZa
 
             foreach (var item in _fadeOptions)
             {
-                _fadeSpeed.Items.Add(item._guiText);
+                _fadeSpeed.Items.Add(item.GuiText);
             }
 
             _selectedColorPicker.Items.Add("Profile 1");
@@ -273,20 +273,20 @@ namespace FendaZa
 
             // A speed the list does not hold falls back to 32, shown as "Normal", so the picker
             // always has a selection.
-            int optionIndex = _speedOptions.FindIndex(x => x._deviceValue == _ourPlaylistEntry.Speed);
+            int optionIndex = _speedOptions.FindIndex(x => x.DeviceValue == _ourPlaylistEntry.Speed);
 
             if (optionIndex == -1)
             {
-                optionIndex = _speedOptions.FindIndex(x => x._deviceValue == 32);
+                optionIndex = _speedOptions.FindIndex(x => x.DeviceValue == 32);
             }
             _speed.SelectedIndex = optionIndex;
 
             // A fade value the list does not hold falls back to 3, shown as "Fast".
-            optionIndex = _fadeOptions.FindIndex(x => x._deviceValue == _ourPlaylistEntry.FadeSpeed);
+            optionIndex = _fadeOptions.FindIndex(x => x.DeviceValue == _ourPlaylistEntry.FadeSpeed);
 
             if (optionIndex == -1)
             {
-                optionIndex = _fadeOptions.FindIndex(x => x._deviceValue == 3);
+                optionIndex = _fadeOptions.FindIndex(x => x.DeviceValue == 3);
             }
             _fadeSpeed.SelectedIndex = optionIndex;
 
@@ -500,9 +500,9 @@ namespace FendaZa
 
             // Picker indices follow the order of the option lists because the items are added from
             // those lists in the same order.
-            _ourPlaylistEntry.FadeSpeed = (byte)_fadeOptions[_fadeSpeed.SelectedIndex]._deviceValue;
+            _ourPlaylistEntry.FadeSpeed = (byte)_fadeOptions[_fadeSpeed.SelectedIndex].DeviceValue;
 
-            _ourPlaylistEntry.Speed = (byte)_speedOptions[_speed.SelectedIndex]._deviceValue;
+            _ourPlaylistEntry.Speed = (byte)_speedOptions[_speed.SelectedIndex].DeviceValue;
 
             // Encoding type 0 stores the profile index 0..3 in ColorModifier; other types store a
             // hue byte taken from the colour box.

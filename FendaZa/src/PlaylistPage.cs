@@ -163,7 +163,7 @@ namespace FendaZa
 
             // Also recomputes the colour averages that UpdateDurationLabels needs for the time
             // estimate.
-            RefreshDesignListAsync();
+            RefreshDesignList();
 
             // Start creating a new page on a seperate thread so they don't wait
             _designPageTask = Task.Run(() => new DesignPage(_bleDevice));
@@ -339,7 +339,7 @@ namespace FendaZa
         {
             try
             {
-                await _bleDevice.SetBrightnesAsyncThrows(GetBrighnessValueForDevice());
+                await _bleDevice.SetBrightnessAsyncThrows(GetBrightnessValueForDevice());
                 UpdateDurationLabels();
             }
             catch (Exception ex)
@@ -356,8 +356,8 @@ namespace FendaZa
         {
             _brightnessLabel.Text = Math.Round((_brightnessSlider.Value / _brightnessSlider.Maximum) * 100) + "%";
             // The estimate is in whole seconds. It uses the duration-weighted colour averages from
-            // RefreshDesignListAsync.
-            TimeSpan durationToPlay = new TimeSpan(0, 0, (int)_bleDevice.CalcDesignDuration(true, _avgRedContent, _avgGreenContent, _avgBlueContent, GetBrighnessValueForDevice()));
+            // RefreshDesignList.
+            TimeSpan durationToPlay = new TimeSpan(0, 0, (int)_bleDevice.CalcDesignDuration(true, _avgRedContent, _avgGreenContent, _avgBlueContent, GetBrightnessValueForDevice()));
             // Prints hours:minutes with the seconds fixed at 00. Hours are not capped at 24, so
             // 5400 s shows "1:30:00".
             _remainingPlayTime.Text = Math.Floor(durationToPlay.TotalHours) + ":" + durationToPlay.Minutes.ToString("D2") + ":00";
@@ -367,7 +367,7 @@ namespace FendaZa
         /// <summary>
         /// Squares the slider position back to a device byte. For example, 15.97² rounds to 255.
         /// </summary>
-        private byte GetBrighnessValueForDevice()
+        private byte GetBrightnessValueForDevice()
         {
             byte brightness = (byte)Math.Round(_brightnessSlider.Value * _brightnessSlider.Value);
 
@@ -417,7 +417,7 @@ namespace FendaZa
             if (e.PlaylistTableChanged)
             {
                 Plugin.BLE.Abstractions.Trace.Message("PlaylistPage FileSystemUpdateEvent " + e);
-                RefreshDesignListAsync();
+                RefreshDesignList();
             }
         }
 
@@ -529,7 +529,7 @@ namespace FendaZa
         /// Rebuilds the list from the device table. Entries with no known design are logged and
         /// left out of the list.
         /// </summary>
-        public void RefreshDesignListAsync()
+        public void RefreshDesignList()
         {
             double totalDuration = 0;
             _avgRedContent = 0;
