@@ -147,7 +147,7 @@ namespace FendaZa
                 foreach (String val in acct.Properties.Values)
                 {
                     Plugin.BLE.Abstractions.Trace.Message("Found known device: " + val);
-                    guids.Add(Guid.Parse((String)val));
+                    guids.Add(Guid.Parse(val));
                 }
             }
             return guids;

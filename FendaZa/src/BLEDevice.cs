@@ -380,8 +380,8 @@ namespace FendaZa
             var i = 0;
 
             // Two 16-bit values in order: sleep time, then power-off time.
-            SleepTime = (int)ByteArrayUtils.ReadUInt16FromByteArray(data, ref i);
-            PowerOffTime = (int)ByteArrayUtils.ReadUInt16FromByteArray(data, ref i);
+            SleepTime = ByteArrayUtils.ReadUInt16FromByteArray(data, ref i);
+            PowerOffTime = ByteArrayUtils.ReadUInt16FromByteArray(data, ref i);
 
             Plugin.BLE.Abstractions.Trace.Message("Read sleep timer settings " + SleepTime + " " + PowerOffTime);
         }
@@ -432,8 +432,8 @@ namespace FendaZa
             var data = await CharacteristicFirmwareControl.ReadAsyncThrows(2500);
             var i = 0;
 
-            FirmwareMajorVersion = (int)ByteArrayUtils.ReadUInt16FromByteArray(data, ref i);
-            FirmwareMinorVersion = (int)ByteArrayUtils.ReadUInt16FromByteArray(data, ref i);
+            FirmwareMajorVersion = ByteArrayUtils.ReadUInt16FromByteArray(data, ref i);
+            FirmwareMinorVersion = ByteArrayUtils.ReadUInt16FromByteArray(data, ref i);
             // A nonzero third field enables 128-byte write packets in WriteGeneral.
             SupportsLargeWrite = ByteArrayUtils.ReadByteFromByteArray(data, ref i) != 0;
         }
@@ -465,13 +465,12 @@ namespace FendaZa
 
         public async Task SetDeviceNameAsyncThrows(string newDeviceName)
         {
-            char[] temp = newDeviceName.Trim().ToCharArray();
             // The name is sent as a fixed 16-byte zero-padded field. UTF-8 bytes beyond 16 are cut
             // off, possibly mid-character, while DeviceName keeps the full string.
-            byte[] temp2 = Encoding.UTF8.GetBytes(temp);
+            byte[] nameBytes = Encoding.UTF8.GetBytes(newDeviceName.Trim());
             byte[] value = new byte[16];
 
-            Array.Copy(temp2, 0, value, 0, (temp2.Length > 16 ? 16 : temp2.Length));
+            Array.Copy(nameBytes, 0, value, 0, (nameBytes.Length > 16 ? 16 : nameBytes.Length));
 
             await CharacteristicDeviceName.WriteAsyncThrows(value, 2500);
             DeviceName = newDeviceName;
@@ -489,15 +488,14 @@ namespace FendaZa
 
         public async Task StartPlayingFileAsyncThrows(int file)
         {
-            // Command byte 1 plays a single file. The index is cast to a byte, so values above 255
-            // wrap.
-            await CharacteristicPlaylistControl.WriteAsyncThrows(new byte[] { 1, (byte)file }, 2500);
+            // Plays a single file. The index is cast to a byte, so values above 255 wrap.
+            await CharacteristicPlaylistControl.WriteAsyncThrows(new byte[] { (byte)AnimationState.AnimationStatePlayingFile, (byte)file }, 2500);
         }
 
         public async Task StartPlayingPlaylistAsyncThrows(int startingPoint = 0)
         {
-            // Command byte 2 starts the playlist at the given entry, which is also cast to a byte.
-            await CharacteristicPlaylistControl.WriteAsyncThrows(new byte[] { 2, (byte)startingPoint }, 2500);
+            // Starts the playlist at the given entry, which is also cast to a byte.
+            await CharacteristicPlaylistControl.WriteAsyncThrows(new byte[] { (byte)AnimationState.AnimationStatePlayingPlaylist, (byte)startingPoint }, 2500);
         }
 
         public async Task StopPlayingAllAsyncThrows()
@@ -556,7 +554,7 @@ namespace FendaZa
                         await Task.Delay(1000);
                         await BLEDeviceFinder.Instance.DisconnectFromDevice(IDevice);
                         await Task.Delay(9000);
-                    };
+                    }
                     // See if it's here now
 
 
@@ -582,8 +580,7 @@ namespace FendaZa
         {
             var data = new List<byte>();
             {
-                var datatemp = await CharacteristicPlaylistControl.ReadAsyncThrows(2500);
-                var currentState = new AnimationCommand(datatemp);
+                var currentState = new AnimationCommand(await CharacteristicPlaylistControl.ReadAsyncThrows(2500));
                 // Animation and the filesystem are both forced idle before reading. The prior
                 // animation state is kept in currentState so it can be restored afterwards.
                 if (currentState.Command != AnimationState.AnimationStateIdle)
@@ -688,8 +685,7 @@ namespace FendaZa
 
             // Make sure the device is idle
             {
-                var datatemp = await CharacteristicPlaylistControl.ReadAsyncThrows(2500);
-                var currentState = new AnimationCommand(datatemp);
+                var currentState = new AnimationCommand(await CharacteristicPlaylistControl.ReadAsyncThrows(2500));
                 if (currentState.Command != AnimationState.AnimationStateIdle)
                 {
                     await CharacteristicPlaylistControl.WriteAsyncThrows(
@@ -751,7 +747,7 @@ namespace FendaZa
                     {
                         await CharacteristicFileSystemControl.WriteAsyncThrows(new FileSystemCommand(FileSystemState.FileSystemExecuteWrite, 0, 0).ToBytes(), 5000);
                     }
-                };
+                }
 
                 {
                     // The long timeout allows the device to finish committing before it reports
@@ -770,7 +766,7 @@ namespace FendaZa
                     {
                         throw new CorruptDataException("File Write Failed: File corrupt.");
                     }
-                };
+                }
 
                 if (currentState.Command != AnimationState.AnimationStateIdle)
                 {

@@ -16,7 +16,7 @@ namespace FendaZa
             switch (data.Length % 4)
             {
                 case 1:
-                    sum += (uint)data[data.Length - 1];
+                    sum += data[data.Length - 1];
                     break;
                 case 2:
                     sum += (uint)(data[data.Length - 2] | (data[data.Length - 1] << 8));

@@ -114,9 +114,7 @@ namespace FendaZa
 
             var list = App.GarroViaDataBase.Table<DesignInfo>().Where(v => v.DesignDeviceKey.Equals(d.DeviceKey));
 
-            var designs = new List<DesignInfo>(list);
-
-            return designs;
+            return new List<DesignInfo>(list);
         }
 
         public static List<DesignInfo> GetPrimaryDesignsForDevice(DeviceInfo d)
@@ -125,9 +123,7 @@ namespace FendaZa
                 return null;
 
             var list = App.GarroViaDataBase.Table<DesignInfo>().Where(v => v.DesignDeviceKey.Equals(d.DeviceKey) && v.DesignPrimary == true);
-            var designs = new List<DesignInfo>(list);
-
-            return designs;
+            return new List<DesignInfo>(list);
         }
 
         public static List<DesignInfo> GetDesignsByNameForDevice(string name, DeviceInfo d)
@@ -136,9 +132,7 @@ namespace FendaZa
                 return null;
 
             var list = App.GarroViaDataBase.Table<DesignInfo>().Where(v => v.DesignDeviceKey.Equals(d.DeviceKey) && v.DesignName.Equals(name));
-            var designs = new List<DesignInfo>(list);
-
-            return designs;
+            return new List<DesignInfo>(list);
         }
 
         public static DesignInfo GetDesignByID(int key)
@@ -195,7 +189,7 @@ namespace FendaZa
                 // then.
                 _cachedImages[profileIndex] = ImageSource.FromStream(() =>
                 {
-                    return new MemoryStream(((IPlatformDependentService)DependencyService.Get<IPlatformDependentService>()).ImageColorProfiler(DesignImage, profile));
+                    return new MemoryStream(DependencyService.Get<IPlatformDependentService>().ImageColorProfiler(DesignImage, profile));
                 });
             }
 
@@ -214,7 +208,7 @@ namespace FendaZa
 
             return ImageSource.FromStream(() =>
             {
-                return new MemoryStream(((IPlatformDependentService)DependencyService.Get<IPlatformDependentService>()).
+                return new MemoryStream(DependencyService.Get<IPlatformDependentService>().
                                     ImageColorizer(DesignImage, (byte)(color.R * 255), 
                                                                 (byte)(color.G * 255), 
                                                                 (byte)(color.B*255)));

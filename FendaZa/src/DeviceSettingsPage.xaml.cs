@@ -163,7 +163,7 @@ namespace FendaZa
                 WidthRequest = 150
             };
 
-            StackLayout StackOut = new StackLayout
+            Content = new StackLayout
             {
                 Padding = new Thickness(20, 40, 20, 20),
                 Spacing = 10,
@@ -183,7 +183,6 @@ namespace FendaZa
                 }
             };
 
-            Content = StackOut;
             Title = "Device Settings";
 
             // With no back button, Save and Cancel are the only ways to leave, and both pop only

@@ -99,7 +99,7 @@ namespace FendaZa
 
             image.SetBinding(Image.SourceProperty, "ImageSource");
 
-            var v = new StackLayout()
+            View = new StackLayout()
             {
                 Padding = new Thickness(0, 10),
                 Orientation = StackOrientation.Horizontal,
@@ -117,8 +117,6 @@ namespace FendaZa
                     }
                 }
             };
-
-            View = v;
 
             // Binding the whole row's background lets each device's state color fill the cell.
             View.SetBinding(VisualElement.BackgroundColorProperty, new Binding("BackgroundColor"));

@@ -134,7 +134,7 @@ namespace FendaZa
             }
 
             // Fill the rest with zero
-            for (dataindex=dataindex; dataindex<data.Length; ++dataindex)
+            for (; dataindex<data.Length; ++dataindex)
             {
                 data[dataindex] = 0;
             }
@@ -175,15 +175,13 @@ namespace FendaZa
             }
 
             // Add new entry to the end of the list with this offset
-            FileTableEntry e = new FileTableEntry()
+            return new FileTableEntry()
             {
                 FileId = id,
                 Address = offset,
                 FileSize = filesize,
                 EncodingType = encodingType
             };
-
-            return e;
         }
 
         public void AddFileTableEntry(FileTableEntry e)
@@ -340,7 +338,7 @@ namespace FendaZa
             }
 
             // Fill the rest with zero
-            for (dataindex=dataindex; dataindex<data.Length; ++dataindex)
+            for (; dataindex<data.Length; ++dataindex)
             {
                 data[dataindex] = 0;
             }

@@ -90,10 +90,9 @@ namespace FendaZa
             if (d == null)
                 return null;
 
-            var majorVersion = "major_version";
             // The resource must hold a numeric string. A missing key, another type or a
             // non-numeric string throws.
-            var currentMajorVersion = int.Parse((string)App.ResourceDictionary[majorVersion]); // set this value based on the apps current 'major' version
+            var currentMajorVersion = int.Parse((string)App.ResourceDictionary["major_version"]); // set this value based on the apps current 'major' version
 
             var list = new List<FirmwareInfo>(App.GarroViaDataBase.Table<FirmwareInfo>()
                                            .Where(v => v.FirmwareDeviceKey.Equals(d.DeviceKey) &&

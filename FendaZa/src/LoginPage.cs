@@ -644,8 +644,7 @@ namespace FendaZa
 
                         if (awsResponse.IsSuccessStatusCode)
                         {
-                            var responseJson = await awsResponse.Content.ReadAsStringAsync();
-                            userJson = responseJson;
+                            userJson = await awsResponse.Content.ReadAsStringAsync();
                         }
                         awsResponse.Dispose();
                         awsClient.Dispose();

@@ -67,8 +67,8 @@ namespace FendaZa
             // value is the square of the position, so low brightness gets finer control. For
             // example, position 8 sends 64.
             _brightnessSlider = new Slider(0.0, Math.Sqrt(255), Math.Sqrt(_bleDevice.Brightness)) { HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.Center };
-            Image previousImg = new Image() { Source = (FileImageSource)ImageSource.FromFile("previous.png"), VerticalOptions = LayoutOptions.Center, WidthRequest = 30.0, HeightRequest = 30.0, Margin = new Thickness(3.0, 0.0) };
-            Image nextImg = new Image() { Source = (FileImageSource)ImageSource.FromFile("next.png"), VerticalOptions = LayoutOptions.Center, WidthRequest = 30.0, HeightRequest = 30.0, Margin = new Thickness(3.0, 0.0) };
+            Image previousImg = new Image() { Source = ImageSource.FromFile("previous.png"), VerticalOptions = LayoutOptions.Center, WidthRequest = 30.0, HeightRequest = 30.0, Margin = new Thickness(3.0, 0.0) };
+            Image nextImg = new Image() { Source = ImageSource.FromFile("next.png"), VerticalOptions = LayoutOptions.Center, WidthRequest = 30.0, HeightRequest = 30.0, Margin = new Thickness(3.0, 0.0) };
             _batteryLevel = new Image() { Source = Xamarin.Forms.ImageSource.FromFile("battery_6.png"), VerticalOptions = LayoutOptions.Center, WidthRequest = 40.0, HeightRequest = 40.0 };
             _remainingPlayTime = new Label() { Text = "12:12", TextColor = (Color)App.ResourceDictionary["text_color"] };
 
@@ -357,7 +357,7 @@ namespace FendaZa
             _brightnessLabel.Text = Math.Round((_brightnessSlider.Value / _brightnessSlider.Maximum) * 100) + "%";
             // The estimate is in whole seconds. It uses the duration-weighted colour averages from
             // RefreshDesignList.
-            TimeSpan durationToPlay = new TimeSpan(0, 0, (int)_bleDevice.CalcDesignDuration(true, _avgRedContent, _avgGreenContent, _avgBlueContent, GetBrightnessValueForDevice()));
+            TimeSpan durationToPlay = new TimeSpan(0, 0, _bleDevice.CalcDesignDuration(true, _avgRedContent, _avgGreenContent, _avgBlueContent, GetBrightnessValueForDevice()));
             // Prints hours:minutes with the seconds fixed at 00. Hours are not capped at 24, so
             // 5400 s shows "1:30:00".
             _remainingPlayTime.Text = Math.Floor(durationToPlay.TotalHours) + ":" + durationToPlay.Minutes.ToString("D2") + ":00";
@@ -383,13 +383,13 @@ namespace FendaZa
         {
             Plugin.BLE.Abstractions.Trace.Message("PlaylistPage UpdateBatteryLevel Level: " + _bleDevice.BatteryLevel + " Charging: " + _bleDevice.BatteryCharging + " Warnings: " + _bleDevice.SystemWarnings.ToString("X"));
             string batteryLevel;
-            // Charging takes precedence over the warning bit (bit 0), which takes precedence over
-            // the level icon.
+            // Charging takes precedence over the low-voltage warning bit, which takes precedence
+            // over the level icon.
             if (_bleDevice.BatteryCharging)
             {
                 batteryLevel = "battery_c.png";
             }
-            else if ((_bleDevice.SystemWarnings & 1) != 0)
+            else if ((_bleDevice.SystemWarnings & BLEDevice.SYSTEM_WARNING_BATTERY_LOW_VOLTAGE_BITMASK) != 0)
             {
                 batteryLevel = "battery_w.png";
             }
