@@ -235,7 +235,7 @@ namespace FendaZa
         {
 			// Rows that are not deleteable never show the swipe content, so the Remove button is
 			// only reached for rows that are.
-			if (!((DesignPageDesignData)(e.Item)).Deleteable)
+			if (!((DesignPageDesignData)(e.Item)).Deletable)
 				e.Cancel = true;
 		}
 

@@ -51,7 +51,7 @@ namespace FendaZa
         }
 
         /// <summary>
-        /// Shows "Device" when a file table entry exists, otherwise "Cloud"; Deleteable follows the
+        /// Shows "Device" when a file table entry exists, otherwise "Cloud"; Deletable follows the
         /// same test.
         /// </summary>
         public String Location
@@ -67,7 +67,7 @@ namespace FendaZa
             }
         }
 
-        public Boolean Deleteable
+        public Boolean Deletable
         {
             get
             {

@@ -250,16 +250,16 @@ namespace FendaZa
             ((ListView)sender).SelectedItem = null;
 
             DeviceData data = (DeviceData)(e.Item);
-            bool unpluggedConnect = true;
+            bool connect = true;
 
             // A disabled device needs explicit confirmation before connecting. Any other device
             // connects straight away.
             if (data.Disabled)
             {
-                unpluggedConnect = await UserDialogs.Instance.ConfirmAsync("The selected device is not paired with your phone/tablet.  If you want to connect to it, press the blue 'Link' button on the battery pack until it begins flashing, then press 'Connect'", "Device Not Paired", "Connect", "Cancel");
+                connect = await UserDialogs.Instance.ConfirmAsync("The selected device is not paired with your phone/tablet.  If you want to connect to it, press the blue 'Link' button on the battery pack until it begins flashing, then press 'Connect'", "Device Not Paired", "Connect", "Cancel");
             }
 
-            if (unpluggedConnect)
+            if (connect)
             {
                 ConnectToDevice(data);
             }
